@@ -11,7 +11,7 @@ using LanneDor.MELTANIA.ViewModels;
 
 namespace LanneDor.MELTANIA.BusinessObjects
 {
-    /// <summary>The SuperAdmin's jobs across tenants; its TenantGuid is null, so the tenant filter lets it see every tenant.</summary>
+    /// <summary>The SuperAdmin's TenantGuid is null, so the tenant filter lets it see every tenant.</summary>
     public class SuperAdminBO : ISuperAdmin
     {
         private readonly MeltaniaContext db;
@@ -34,51 +34,46 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public List<Company> GetMasterCompanies() => MasterCompanies.OrderBy(c => c.CompanyName).ToList();
 
-        /// <summary>The master companies users can sign in to.</summary>
-        public Task<List<Company>> GetAuthMasterCompanies() => MasterCompanies.Where(c => c.IsActive == true).OrderBy(c => c.CompanyName).ToListAsync();
+        public Task<List<Company>> GetAuthMasterCompanies() => MasterCompanies.Where(c => c.IsActive == true).ToListAsync();
 
         public Company GetMasterCompanyById(Guid companyGuid) => MasterCompanies.FirstOrDefault(c => c.CompanyGuid == companyGuid);
+
+        private static ExceptionEx NotFound(string what) => new(what + " not found.", HttpStatusCode.NotFound);
+
+        private Company Master(Guid? guid) => MasterCompanies.FirstOrDefault(c => c.CompanyGuid == guid) ?? throw NotFound("Master company");
 
         private void CheckTenant(Company model)
         {
             if (!Validations.IsValidTenant(model.TenantCode)
                 || MasterCompanies.Any(c => c.TenantCode.ToLower() == model.TenantCode.ToLower() && c.CompanyGuid != model.CompanyGuid))
             {
-                throw new ExceptionEx($"The tenant code '{model.TenantCode}' is invalid or already used.");
+                throw new ExceptionEx("Invalid or used tenant code.");
             }
         }
 
-        /// <summary>
-        /// Without a user, a new master company. With a user, approves its registration: the registration's company (with the
-        /// posted values) becomes the master company and the user its Admin with all its modules.
-        /// </summary>
+        /// <summary>With a user, approves its registration: its company (with the posted values) becomes the master company.</summary>
         public void CreateMasterAccount(Company model, User user)
         {
             Company company = null;
             if (user != null)
             {
                 user = Registrations.FirstOrDefault(u => u.UserGuid == user.UserGuid && u.RegistrationGuid == user.RegistrationGuid)
-                    ?? throw new ExceptionEx("Registration not found.", HttpStatusCode.NotFound);
+                    ?? throw NotFound("Registration");
                 company = db.Companies.FirstOrDefault(c => c.RegistrationGuid == user.RegistrationGuid && c.IsMaster != true);
             }
             if (company == null)
             {
-                company = model ?? throw new ExceptionEx("Master company not given.");
+                company = model ?? throw new ExceptionEx("No company given.");
                 company.CompanyGuid = Guid.NewGuid();
-                CheckTenant(company);
                 db.Companies.Add(company);
             }
             else if (model != null)
             {
                 model.CompanyGuid = company.CompanyGuid;
                 model.RegistrationGuid = company.RegistrationGuid;
-                CheckTenant(model);
                 db.Entry(company).CurrentValues.SetValues(model);
             }
-            else
-            {
-                CheckTenant(company);
-            }
+            CheckTenant(company);
             company.IsMaster = true;
             company.IsActive = true;
             company.MasterCompanyGuid = company.CompanyGuid;
@@ -94,42 +89,34 @@ namespace LanneDor.MELTANIA.BusinessObjects
                 user.IsApproved = true;
             }
             db.SaveChanges();
-            db.WriteLog(LogTypes.MasterDataAdded, $"Master company {company.CompanyName} ({company.TenantCode}) created");
+            db.WriteLog(LogTypes.MasterDataAdded, $"Master company {company.TenantCode} created");
             if (user != null)
             {
                 Helper.SendMail(setting.Mail, user.Email, "Your account is approved",
-                    $"<p>Dear {user.FirstName},</p><p>Your account {user.UserName} for {company.CompanyName} is approved. Please sign in at <a href=\"{setting.WebUrl}\">{setting.WebUrl}</a> under the tenant {company.TenantCode}.</p>");
+                    $"<p>Dear {user.FirstName},</p><p>Your account {user.UserName} is approved. Please sign in at {setting.WebUrl} under {company.TenantCode}.</p>");
                 db.WriteLog(LogTypes.UserAccountModified, $"Registration of {user.UserName} approved", user);
             }
         }
 
         public void UpdateMasterCompany(Company model)
         {
-            if (model.CompanyGuid == null || GetMasterCompanyById(model.CompanyGuid.Value) == null)
-            {
-                throw new ExceptionEx("Master company not found.", HttpStatusCode.NotFound);
-            }
+            Master(model.CompanyGuid);
             CheckTenant(model);
             model.IsMaster = true;
             db.Save(model);
-            db.WriteLog(LogTypes.MasterDataModified, $"Master company {model.CompanyName} updated");
+            db.WriteLog(LogTypes.MasterDataModified, $"Master company {model.TenantCode} updated");
         }
 
         /// <summary>One setting per master company; saving replaces it.</summary>
         public async Task SaveMasterCompanySetting(CompanySetting model)
         {
-            if (model.MasterCompanyGuid == null || GetMasterCompanyById(model.MasterCompanyGuid.Value) == null)
-            {
-                throw new ExceptionEx("Master company not found.", HttpStatusCode.NotFound);
-            }
+            Master(model.MasterCompanyGuid);
             model.CompanySettingGuid = (await GetMasterCompanySetting(model.MasterCompanyGuid.Value))?.CompanySettingGuid;
             db.Save(model);
         }
 
-        public Task<CompanySetting> GetMasterCompanySetting(Guid masterCompanyGuid)
-        {
-            return db.CompanySettings.FirstOrDefaultAsync(s => s.MasterCompanyGuid == masterCompanyGuid);
-        }
+        public Task<CompanySetting> GetMasterCompanySetting(Guid masterCompanyGuid) =>
+            db.CompanySettings.FirstOrDefaultAsync(s => s.MasterCompanyGuid == masterCompanyGuid);
 
         public bool DeleteMasterCompany(Guid companyGuid)
         {
@@ -137,7 +124,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
             if (company == null) { return false; }
             db.Companies.Remove(company);
             db.SaveChanges();
-            db.WriteLog(LogTypes.MasterDataDeleted, $"Master company {company.CompanyName} deleted");
+            db.WriteLog(LogTypes.MasterDataDeleted, $"Master company {company.TenantCode} deleted");
             return true;
         }
 
@@ -147,20 +134,17 @@ namespace LanneDor.MELTANIA.BusinessObjects
             return ToModules(modules.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<Module>));
         }
 
+        /// <summary>Each with the company it asked for.</summary>
         private List<User> WithCompany(List<User> users)
         {
-            var registrations = users.Select(u => u.RegistrationGuid).ToList();
-            var companies = db.Companies.Where(c => registrations.Contains(c.RegistrationGuid) && c.IsMaster != true).ToList();
-            users.ForEach(u => u.MasterCompany = companies.FirstOrDefault(c => c.RegistrationGuid == u.RegistrationGuid));
+            users.ForEach(u => u.MasterCompany = db.Companies.FirstOrDefault(c => c.RegistrationGuid == u.RegistrationGuid && c.IsMaster != true));
             return users;
         }
 
         public List<User> GetRegistrations() => WithCompany(Registrations.OrderBy(u => u.CreatedDate).ToList());
 
-        public User GetRegistrationById(Guid userGuid, Guid registrationGuid)
-        {
-            return WithCompany(Registrations.Where(u => u.UserGuid == userGuid && u.RegistrationGuid == registrationGuid).ToList()).FirstOrDefault();
-        }
+        public User GetRegistrationById(Guid userGuid, Guid registrationGuid) =>
+            WithCompany(Registrations.Where(u => u.UserGuid == userGuid && u.RegistrationGuid == registrationGuid).ToList()).FirstOrDefault();
 
         public bool DeleteRegistration(Guid userGuid, Guid registrationGuid)
         {
@@ -175,7 +159,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public string SendActivationLink(User model)
         {
-            var user = db.Users.FirstOrDefault(u => u.UserGuid == model.UserGuid) ?? throw new ExceptionEx("User not found.", HttpStatusCode.NotFound);
+            var user = db.Users.FirstOrDefault(u => u.UserGuid == model.UserGuid) ?? throw NotFound("User");
             if (user.IsActive == true) { return "The account is already activated."; }
             user.ActivationCode ??= Guid.NewGuid();
             db.SaveChanges();
@@ -184,25 +168,18 @@ namespace LanneDor.MELTANIA.BusinessObjects
             return $"An activation link has been sent to {user.Email}.";
         }
 
-        /// <summary>The users of all master companies, each with its master company.</summary>
-        public async Task<List<User>> GetAuthUsers()
-        {
-            var users = await db.Users.Where(u => u.MasterCompanyGuid != null).OrderBy(u => u.UserName).ToListAsync();
-            var companies = MasterCompanies.ToDictionary(c => c.CompanyGuid.Value);
-            users.ForEach(u => u.MasterCompany = companies.GetValueOrDefault(u.MasterCompanyGuid.Value));
-            return users;
-        }
+        public Task<List<User>> GetAuthUsers() => db.Users.Where(u => u.MasterCompanyGuid != null).OrderBy(u => u.UserName).ToListAsync();
 
-        /// <summary>Moves a user from the stated master company to another; the user keeps only the modules the new one has.</summary>
+        /// <summary>The user keeps only the modules the new master company has.</summary>
         public async Task UpdateAuthUser(Guid userGuid, Guid oldMasterCompanyGuid, Guid newMasterCompanyGuid)
         {
             var user = await db.Users.FirstOrDefaultAsync(u => u.UserGuid == userGuid && u.MasterCompanyGuid == oldMasterCompanyGuid)
-                ?? throw new ExceptionEx("The user is not in that master company.", HttpStatusCode.NotFound);
-            var company = GetMasterCompanyById(newMasterCompanyGuid) ?? throw new ExceptionEx("Master company not found.", HttpStatusCode.NotFound);
+                ?? throw NotFound("User in that master company");
+            var company = Master(newMasterCompanyGuid);
             user.MasterCompanyGuid = company.CompanyGuid;
             user.Modules = string.Join(",", (user.Modules ?? "").Split(',').Intersect((company.Modules ?? "").Split(',')));
             await db.SaveChangesAsync();
-            db.WriteLog(LogTypes.UserAccountModified, $"{user.UserName} moved to {company.CompanyName}", user);
+            db.WriteLog(LogTypes.UserAccountModified, $"{user.UserName} moved to {company.TenantCode}", user);
         }
     }
 }

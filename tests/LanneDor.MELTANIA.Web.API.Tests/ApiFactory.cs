@@ -109,6 +109,17 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             }
         }
 
+        /// <summary>A SuperAdmin of no tenant, stored directly, signed in.</summary>
+        public async Task<string> SuperAdminToken()
+        {
+            var (_, _, user) = await NewTenantUser(UserRole.SuperAdmin);
+            using var scope = Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<MeltaniaContext>();
+            db.Users.Single(u => u.UserGuid == user).MasterCompanyGuid = null;
+            db.SaveChanges();
+            return (string)(await SignIn(UserName(user), "Pass#word1"))["Token"];
+        }
+
         public static string UserName(Guid userGuid) => "user" + userGuid.ToString("N");
 
         protected override void Dispose(bool disposing)

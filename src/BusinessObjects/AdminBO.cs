@@ -72,11 +72,12 @@ namespace LanneDor.MELTANIA.BusinessObjects
         public List<Company> GetCompanies() => db.Companies.ToList();
         public Company GetCompanyById(Guid companyGuid) => ById<Company>(companyGuid);
 
-        /// <summary>Only the master company stays a master, with the tenant code and modules it was given.</summary>
+        /// <summary>Only the master company stays a master, with the tenant code, modules and state the platform gave it.</summary>
         public Company SaveCompany(Company model)
         {
             var master = db.GetById<Company>(model.CompanyGuid ?? Guid.Empty).FirstOrDefault(c => c.IsMaster == true);
-            (model.IsMaster, model.TenantCode, model.Modules) = (master?.IsMaster, master?.TenantCode, master?.Modules);
+            (model.IsMaster, model.TenantCode, model.Modules) = (master != null, master?.TenantCode, master?.Modules);
+            (model.IsActive, model.RegistrationGuid) = master != null ? (master.IsActive, master.RegistrationGuid) : (model.IsActive, model.RegistrationGuid);
             return Save(model);
         }
 

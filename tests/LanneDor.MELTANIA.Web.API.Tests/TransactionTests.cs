@@ -1,31 +1,19 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using LanneDor.MELTANIA.BusinessObjects.Interfaces;
 using LanneDor.MELTANIA.Common;
 using LanneDor.MELTANIA.DataAccessObjects;
 using LanneDor.MELTANIA.ViewModels;
 
 namespace LanneDor.MELTANIA.Web.API.Tests
 {
-    // Stands in for IAdmin (TransactionController takes one) while none is registered.
-    public class NoAdmin : DispatchProxy
-    {
-        protected override object Invoke(MethodInfo m, object[] a) => throw new NotImplementedException();
-    }
-
     [Collection("api")]
     public class TransactionTests
     {
-        private static WebApplicationFactory<Program> web;
         private readonly ApiFactory api;
         private string token;
         private Guid tenant, company = Guid.NewGuid();
@@ -33,7 +21,6 @@ namespace LanneDor.MELTANIA.Web.API.Tests
         public TransactionTests(ApiFactory factory)
         {
             api = factory;
-            web ??= api.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.TryAddScoped(_ => DispatchProxy.Create<IAdmin, NoAdmin>())));
         }
 
         private async Task Setup(params Entity[] rows)
@@ -45,12 +32,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             db.SaveChanges();
         }
 
-        private Task<JToken> Send(HttpMethod m, string url, object body = null)
-        {
-            var client = web.CreateClient();
-            client.DefaultRequestHeaders.Authorization = new("Bearer", token);
-            return api.Send(client, m, "/api/transaction/" + url, body);
-        }
+        private Task<JToken> Send(HttpMethod m, string url, object body = null) => api.Send(api.Client(token), m, "/api/transaction/" + url, body);
 
         private Task<JToken> Get(string url) => Send(HttpMethod.Get, url);
         private Task<JToken> Post(string url, object body) => Send(HttpMethod.Post, url, body);

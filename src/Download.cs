@@ -28,6 +28,7 @@ namespace LanneDor.MELTANIA.Web.API
         public async Task Invoke(HttpContext httpContext, AppSetting appSetting)
         {
             if (!string.IsNullOrEmpty(httpContext.Request.Query["fileid"])
+                && httpContext.Request.HasFormContentType
                 && !string.IsNullOrEmpty(httpContext.Request.Form["token"]))
             {
                 using (var httpClient = new HttpClient())

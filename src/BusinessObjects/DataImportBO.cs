@@ -169,7 +169,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
             foreach (var group in shipments.GroupBy(s => s.OrderGuid))
             {
                 var order = transaction.GetOrderById(group.Key.Value);
-                order.Shipments = (await transaction.GetShipmentList(order.OrderGuid.Value)).Where(s => !group.Any(g => g.ShipmentGuid == s.ShipmentGuid)).Concat(group).ToList();
+                order.Shipments = group.ToList();
                 await transaction.SaveOrder(order);
             }
         }
@@ -180,12 +180,11 @@ namespace LanneDor.MELTANIA.BusinessObjects
             foreach (var group in items.GroupBy(i => i.ForwardGuid))
             {
                 var forward = transaction.GetForwardById(group.Key.Value);
-                var existing = await transaction.GetForwardItems(forward.ForwardGuid.Value);
                 foreach (var item in group)
                 {
-                    item.ForwardItemGuid = existing.FirstOrDefault(e => e.OrderGuid == item.OrderGuid)?.ForwardItemGuid;
+                    item.ForwardItemGuid = forward.ForwardItems.FirstOrDefault(e => e.OrderGuid == item.OrderGuid)?.ForwardItemGuid;
                 }
-                forward.ForwardItems = existing.Where(e => !group.Any(i => i.OrderGuid == e.OrderGuid)).Concat(group).ToList();
+                forward.ForwardItems = group.ToList();
                 await transaction.SaveForward(forward);
             }
         }

@@ -16,7 +16,8 @@ namespace LanneDor.MELTANIA.BusinessObjects
     /// <summary>
     /// Reports and dashboard charts over the signed-in tenant's transactions: each reads the rows the request selects,
     /// takes their derived amounts from TransactionCalc and sums them in memory by a key. Amounts stay in their own
-    /// currency (charts keep currencies apart as series or groups); gains, losses and MTM are in the base currency (INR).
+    /// currency (charts keep currencies apart as series or groups); where exposure meets hedges, imports count negative against
+    /// exports. Gains, losses and MTM are in the base currency (INR).
     /// </summary>
     public class ReportBO : IReport
     {
@@ -145,7 +146,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
             Uses(r).Select(x => new P(Code(x.Forward.CurrencyId), Period(x.Row.UtilisationDate, r), "Utilisation", Realised(x.Forward, x.Row.Amount, x.Row.Rate)))
             .Concat(Cuts(r).Select(x => new P(Code(x.Forward.CurrencyId), Period(x.Row.CancellationDate, r), "Cancellation", x.Row.GainLoss ?? Realised(x.Forward, x.Row.Amount, x.Row.Rate))));
 
-        /// <summary>Open exposure (orders not invoiced, invoices not paid) and forwards outstanding by currency, imports netted against exports.</summary>
+        /// <summary>Open exposure (orders not invoiced, invoices not paid) and forwards outstanding by currency.</summary>
         private List<ChartData> Cover(ReportRequest r) => Chart(Orders(r).Select(o => new P(null, Code(o.CurrencyId), "Exposure", Sign(o.ContractType) * o.OutstandingValue))
             .Concat(Invoices(r).Select(i => new P(null, Code(i.CurrencyId), "Exposure", Sign(i.ContractType) * i.OutstandingValue)))
             .Concat(Forwards(r).Select(f => new P(null, Code(f.CurrencyId), "Hedged", Sign(f.ContractType) * f.OutstandingAmount))));
@@ -165,24 +166,25 @@ namespace LanneDor.MELTANIA.BusinessObjects
             return Task.FromResult(Nested<HedgeCurrencyGroupDataList>(Forwards(r).Select(f => new P(Of(banks, f.BankGuid), Code(f.CurrencyId), f.ForwardType.ToString(), value(f)))));
         }
 
-        /// <summary>Projected exposure of the months in the request (the company's monthly exposure rows).</summary>
+        /// <summary>Projected exposure of the months in the request (the company's monthly exposure rows), imports negative.</summary>
         private List<(DateTime Date, string Group, decimal Value)> Projected(ReportRequest r) => db.CompanyExposures.ToList()
             .Where(e => e.Month != null && e.CurrencyId != null && (r.CompanyGuid == null || e.CompanyGuid == r.CompanyGuid) && (r.CurrencyId == null || e.CurrencyId == r.CurrencyId)
                 && (r.ContractType == null || e.ContractType == r.ContractType) && InPeriod(new DateTime(e.Year, e.Month.Value, 1), r))
-            .Select(e => (new DateTime(e.Year, e.Month.Value, 1), Code(e.CurrencyId.Value), e.Exposure)).ToList();
+            .Select(e => (new DateTime(e.Year, e.Month.Value, 1), Code(e.CurrencyId.Value), Sign(e.ContractType ?? ContractType.Export) * e.Exposure)).ToList();
 
         private List<MISReport> Mis(ReportRequest r, bool byPeriod)
         {
-            string Key(int currencyId, DateTime date) => Code(currencyId) + "|" + (byPeriod ? Period(date, r) : null);
-            var orders = Orders(r).ToLookup(o => Key(o.CurrencyId, o.OrderDate));
-            var invoices = Invoices(r).ToLookup(i => Key(i.CurrencyId, i.InvoiceDate));
-            var forwards = Forwards(r).ToLookup(f => Key(f.CurrencyId, f.DealDate));
-            var uses = Uses(r).ToLookup(u => Key(u.Forward.CurrencyId, u.Row.UtilisationDate));
+            (string, ContractType, string) Key(int currencyId, ContractType type, DateTime date) => (Code(currencyId), type, byPeriod ? Period(date, r) : null);
+            var orders = Orders(r).ToLookup(o => Key(o.CurrencyId, o.ContractType, o.OrderDate));
+            var invoices = Invoices(r).ToLookup(i => Key(i.CurrencyId, i.ContractType, i.InvoiceDate));
+            var forwards = Forwards(r).ToLookup(f => Key(f.CurrencyId, f.ContractType, f.DealDate));
+            var uses = Uses(r).ToLookup(u => Key(u.Forward.CurrencyId, u.Forward.ContractType, u.Row.UtilisationDate));
             return orders.Select(g => g.Key).Concat(invoices.Select(g => g.Key)).Concat(forwards.Select(g => g.Key)).Concat(uses.Select(g => g.Key)).Distinct().OrderBy(k => k)
                 .Select(k => new MISReport
                 {
-                    CurrencyCode = k.Split('|')[0],
-                    Period = byPeriod ? k.Split('|')[1] : null,
+                    CurrencyCode = k.Item1,
+                    ContractType = k.Item2,
+                    Period = k.Item3,
                     OrderValue = orders[k].Sum(o => o.OrderValue),
                     InvoiceValue = invoices[k].Sum(i => i.InvoiceValue),
                     ForwardAmount = forwards[k].Sum(f => f.ForwardAmount),
@@ -196,7 +198,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         public List<Order> GetOrderHedgeReport(ReportRequest request) => Orders(request);
 
         public Task<List<ChartData>> GetOrderHedgeReportSummary(ReportRequest request) =>
-            Task.FromResult(Chart(Orders(request).SelectMany(o => Pair(null, Code(o.CurrencyId), o.OrderValue, o.HedgedValue))));
+            Task.FromResult(Chart(Orders(request).SelectMany(o => Pair(null, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue, Sign(o.ContractType) * o.HedgedValue))));
 
         public Task<List<MISReport>> GetMISReport(ReportRequest request) => Task.FromResult(Mis(request, false));
 
@@ -286,7 +288,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         public Task<List<QuarterMonthChartData>> GetVarianceData(ReportRequest request)
         {
             var projected = Projected(request);
-            var actual = Orders(request).Select(o => (o.OrderDate, Code(o.CurrencyId), o.OrderValue)).ToList();
+            var actual = Orders(request).Select(o => (o.OrderDate, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue)).ToList();
             return Task.FromResult(new List<QuarterMonthChartData>
             {
                 QuarterMonth<QuarterMonthChartData>("Projected", projected),
@@ -304,15 +306,15 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public Task<CurrencyGroupDataList> GetHedgeAnticipatedByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
             Projected(request).Select(p => new P(p.Group, Period(p.Date, request), "Exposure", p.Value))
-            .Concat(Forwards(request, f => f.MaturityDate).Select(f => new P(Code(f.CurrencyId), Period(f.MaturityDate, request), "Hedged", f.OutstandingAmount)))));
+            .Concat(Forwards(request, f => f.MaturityDate).Select(f => new P(Code(f.CurrencyId), Period(f.MaturityDate, request), "Hedged", Sign(f.ContractType) * f.OutstandingAmount)))));
 
         public Task<CurrencyGroupDataList> GetHedgeOrderByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
             Orders(request, o => o.DueDate ?? o.OrderDate).Where(o => o.OutstandingValue > 0)
-            .SelectMany(o => Pair(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, request), o.OutstandingValue, o.HedgedValue))));
+            .SelectMany(o => Pair(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, request), Sign(o.ContractType) * o.OutstandingValue, Sign(o.ContractType) * o.HedgedValue))));
 
         public Task<CurrencyGroupDataList> GetHedgeInvoiceByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
             Invoices(request, i => i.DueDate ?? i.InvoiceDate).Where(i => i.OutstandingValue > 0)
-            .SelectMany(i => Pair(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, request), i.OutstandingValue, i.HedgedValue))));
+            .SelectMany(i => Pair(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, request), Sign(i.ContractType) * i.OutstandingValue, Sign(i.ContractType) * i.HedgedValue))));
 
         /// <summary>By currency: open exposure and forwards and options outstanding, each by contract type.</summary>
         public Task<HedgeCurrencyGroupDataList> GetCurrencywiseHedge(ReportRequest request) => Task.FromResult(Nested<HedgeCurrencyGroupDataList>(

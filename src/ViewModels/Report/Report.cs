@@ -55,10 +55,11 @@ namespace LanneDor.MELTANIA.ViewModels.Report
     {
     }
 
-    /// <summary>A currency's figures (in that currency) over the request, or over one period of it.</summary>
+    /// <summary>A currency's figures of a contract type (in that currency) over the request, or over one period of it.</summary>
     public class MISReport
     {
         public string CurrencyCode { get; set; }
+        public ContractType ContractType { get; set; }
         public string Period { get; set; }
         public decimal OrderValue { get; set; }
         public decimal InvoiceValue { get; set; }

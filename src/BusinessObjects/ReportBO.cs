@@ -14,7 +14,7 @@ using LanneDor.MELTANIA.ViewModels.Report;
 namespace LanneDor.MELTANIA.BusinessObjects
 {
     /// <summary>
-    /// Reports and dashboard charts over the signed-in tenant's transactions: each reads the rows the request selects,
+    /// Reports and dashboard charts over the signed-in tenant's transactions: each reads the rows the r selects,
     /// takes their derived amounts from TransactionCalc and sums them in memory by a key. Amounts stay in their own
     /// currency (charts keep currencies apart as series or groups); where exposure meets hedges, imports count negative against
     /// exports. Gains, losses and MTM are in the base currency (INR).
@@ -37,10 +37,12 @@ namespace LanneDor.MELTANIA.BusinessObjects
         /// <summary>A point before summing: Outer is the group (currency, bank or period) of the reports that nest points.</summary>
         private record P(string Outer, string Label, string Group, decimal? Value);
 
+        private static Task<T> Done<T>(T result) => Task.FromResult(result);
+
         private static bool InPeriod(DateTime? date, ReportRequest r) => date == null
             || ((r.FromDate == null || date >= r.FromDate.Value.Date) && (r.ToDate == null || date < r.ToDate.Value.Date.AddDays(1)));
 
-        /// <summary>The rows of the request's company, currency, contract type, bank and forward type whose date (null: any) is in its period.</summary>
+        /// <summary>The rows of the r's company, currency, contract type, bank and forward type whose date (null: any) is in its period.</summary>
         private List<T> Query<T>(ReportRequest r, Func<T, DateTime?> date) where T : class
         {
             IQueryable<T> q = db.Set<T>();
@@ -59,7 +61,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         private List<RemittancePayment> Payments(ReportRequest r, RemittancePaymentType type) =>
             db.Calc(Query<RemittancePayment>(r, p => p.PaymentDate).Where(p => p.RemittancePaymentType == type).ToList());
 
-        /// <summary>Rows under the request's forwards (of any deal date), dated in its period, each with its forward.</summary>
+        /// <summary>Rows under the r's forwards (of any deal date), dated in its period, each with its forward.</summary>
         private List<(T Row, Forward Forward)> OfForwards<T>(ReportRequest r, Func<T, Guid?> forward, Func<T, DateTime> date) where T : class
         {
             var forwards = Forwards(r, _ => null).ToDictionary(f => f.ForwardGuid);
@@ -163,10 +165,10 @@ namespace LanneDor.MELTANIA.BusinessObjects
         private Task<HedgeCurrencyGroupDataList> ByBank(ReportRequest r, Func<Forward, decimal?> value)
         {
             var banks = BankNames();
-            return Task.FromResult(Nested<HedgeCurrencyGroupDataList>(Forwards(r).Select(f => new P(Of(banks, f.BankGuid), Code(f.CurrencyId), f.ForwardType.ToString(), value(f)))));
+            return Done(Nested<HedgeCurrencyGroupDataList>(Forwards(r).Select(f => new P(Of(banks, f.BankGuid), Code(f.CurrencyId), f.ForwardType.ToString(), value(f)))));
         }
 
-        /// <summary>Projected exposure of the months in the request (the company's monthly exposure rows), imports negative.</summary>
+        /// <summary>Projected exposure of the months in the r (the company's monthly exposure rows), imports negative.</summary>
         private List<(DateTime Date, string Group, decimal Value)> Projected(ReportRequest r) => db.CompanyExposures.ToList()
             .Where(e => e.Month != null && e.CurrencyId != null && (r.CompanyGuid == null || e.CompanyGuid == r.CompanyGuid) && (r.CurrencyId == null || e.CurrencyId == r.CurrencyId)
                 && (r.ContractType == null || e.ContractType == r.ContractType) && InPeriod(new DateTime(e.Year, e.Month.Value, 1), r))
@@ -195,101 +197,101 @@ namespace LanneDor.MELTANIA.BusinessObjects
                 }).ToList();
         }
 
-        public List<Order> GetOrderHedgeReport(ReportRequest request) => Orders(request);
+        public List<Order> GetOrderHedgeReport(ReportRequest r) => Orders(r);
 
-        public Task<List<ChartData>> GetOrderHedgeReportSummary(ReportRequest request) =>
-            Task.FromResult(Chart(Orders(request).SelectMany(o => Pair(null, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue, Sign(o.ContractType) * o.HedgedValue))));
+        public Task<List<ChartData>> GetOrderHedgeReportSummary(ReportRequest r) =>
+            Done(Chart(Orders(r).SelectMany(o => Pair(null, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue, Sign(o.ContractType) * o.HedgedValue))));
 
-        public Task<List<MISReport>> GetMISReport(ReportRequest request) => Task.FromResult(Mis(request, false));
+        public Task<List<MISReport>> GetMISReport(ReportRequest r) => Done(Mis(r, false));
 
-        public Task<List<MISReport>> GetEffectiveRateData(ReportRequest request) => Task.FromResult(Mis(request, true));
+        public Task<List<MISReport>> GetEffectiveRateData(ReportRequest r) => Done(Mis(r, true));
 
-        public Task<List<MISReportMultiple>> GetMISReportMultiple(ReportRequest request) => Task.FromResult(db.Companies.ToList()
-            .Where(c => request.CompanyGuid == null || c.CompanyGuid == request.CompanyGuid).OrderBy(c => c.CompanyName)
+        public Task<List<MISReportMultiple>> GetMISReportMultiple(ReportRequest r) => Done(db.Companies.ToList()
+            .Where(c => r.CompanyGuid == null || c.CompanyGuid == r.CompanyGuid).OrderBy(c => c.CompanyName)
             .Select(c =>
             {
-                var one = request.Copy();
+                var one = r.Copy();
                 one.CompanyGuid = c.CompanyGuid;
                 return new MISReportMultiple { CompanyGuid = c.CompanyGuid, CompanyName = c.CompanyName, Data = Mis(one, false) };
             }).Where(m => m.Data.Count > 0).ToList());
 
-        public Task<List<Forward>> GetForwardOutstandings(ReportRequest request) => Task.FromResult(Forwards(request).Where(f => f.OutstandingAmount > 0).ToList());
+        public Task<List<Forward>> GetForwardOutstandings(ReportRequest r) => Done(Forwards(r).Where(f => f.OutstandingAmount > 0).ToList());
 
-        public Task<List<Cancellation>> GetForwardCancellations(ReportRequest request) => Task.FromResult(Cuts(request).Select(x => x.Row).ToList());
+        public Task<List<Cancellation>> GetForwardCancellations(ReportRequest r) => Done(Cuts(r).Select(x => x.Row).ToList());
 
-        public Task<List<Utilisation>> GetForwardsUtilised(ReportRequest request) => Task.FromResult(Uses(request).Select(x => x.Row).ToList());
+        public Task<List<Utilisation>> GetForwardsUtilised(ReportRequest r) => Done(Uses(r).Select(x => x.Row).ToList());
 
-        public Task<List<Order>> GetOrderOutstandings(ReportRequest request) => Task.FromResult(Orders(request).Where(o => o.OutstandingValue > 0).ToList());
+        public Task<List<Order>> GetOrderOutstandings(ReportRequest r) => Done(Orders(r).Where(o => o.OutstandingValue > 0).ToList());
 
-        public Task<List<Order>> GetOrdersUtilised(ReportRequest request) => Task.FromResult(Orders(request).Where(o => o.InvoicedValue > 0).ToList());
+        public Task<List<Order>> GetOrdersUtilised(ReportRequest r) => Done(Orders(r).Where(o => o.InvoicedValue > 0).ToList());
 
-        public Task<List<Shipment>> GetOrderShipped(ReportRequest request)
+        public Task<List<Shipment>> GetOrderShipped(ReportRequest r)
         {
-            var orders = Query<Order>(request, _ => null).Select(o => o.OrderGuid).ToHashSet();
-            return Task.FromResult(db.Shipments.ToList().Where(s => orders.Contains(s.OrderGuid) && InPeriod(s.ShipmentDate, request)).ToList());
+            var orders = Query<Order>(r, _ => null).Select(o => o.OrderGuid).ToHashSet();
+            return Done(db.Shipments.ToList().Where(s => orders.Contains(s.OrderGuid) && InPeriod(s.ShipmentDate, r)).ToList());
         }
 
-        public Task<List<Invoice>> GetInvoiceOutstandings(ReportRequest request) => Task.FromResult(Invoices(request).Where(i => i.OutstandingValue > 0).ToList());
+        public Task<List<Invoice>> GetInvoiceOutstandings(ReportRequest r) => Done(Invoices(r).Where(i => i.OutstandingValue > 0).ToList());
 
-        public Task<List<Invoice>> GetInvoiceUtilised(ReportRequest request) => Task.FromResult(Invoices(request).Where(i => i.ReceivedValue > 0).ToList());
+        public Task<List<Invoice>> GetInvoiceUtilised(ReportRequest r) => Done(Invoices(r).Where(i => i.ReceivedValue > 0).ToList());
 
-        public Task<List<RemittancePayment>> GetAdvanceOutstandingsReport(ReportRequest request) =>
-            Task.FromResult(Payments(request, RemittancePaymentType.Advance).Where(p => p.OutstandingValue > 0).ToList());
+        public Task<List<RemittancePayment>> GetAdvanceOutstandingsReport(ReportRequest r) =>
+            Done(Payments(r, RemittancePaymentType.Advance).Where(p => p.OutstandingValue > 0).ToList());
 
-        public Task<List<RemittancePayment>> GetAdvanceUtilised(ReportRequest request) =>
-            Task.FromResult(Payments(request, RemittancePaymentType.Advance).Where(p => p.UtilisedValue > 0).ToList());
+        public Task<List<RemittancePayment>> GetAdvanceUtilised(ReportRequest r) =>
+            Done(Payments(r, RemittancePaymentType.Advance).Where(p => p.UtilisedValue > 0).ToList());
 
-        public Task<List<Borrowing>> GetBorrowingOutstandings(ReportRequest request) => Task.FromResult(Borrowings(request).Where(b => b.OutstandingAmount > 0).ToList());
+        public Task<List<Borrowing>> GetBorrowingOutstandings(ReportRequest r) => Done(Borrowings(r).Where(b => b.OutstandingAmount > 0).ToList());
 
-        public Task<List<Borrowing>> GetBorrowingsUtilised(ReportRequest request) =>
-            Task.FromResult(Borrowings(request).Where(b => b.RepaidAmount + b.TransferredAmount > 0).ToList());
+        public Task<List<Borrowing>> GetBorrowingsUtilised(ReportRequest r) =>
+            Done(Borrowings(r).Where(b => b.RepaidAmount + b.TransferredAmount > 0).ToList());
 
-        public Task<List<RemittancePayment>> GetEEFCOutstandings(ReportRequest request) =>
-            Task.FromResult(Payments(request, RemittancePaymentType.EEFC).Where(p => p.OutstandingValue > 0).ToList());
+        public Task<List<RemittancePayment>> GetEEFCOutstandings(ReportRequest r) =>
+            Done(Payments(r, RemittancePaymentType.EEFC).Where(p => p.OutstandingValue > 0).ToList());
 
-        public Task<TransactionHeader> GetTransactionTotal(ReportRequest request) => Task.FromResult(new TransactionHeader
+        public Task<TransactionHeader> GetTransactionTotal(ReportRequest r) => Done(new TransactionHeader
         {
-            OrderOutstanding = Orders(request).Sum(o => o.OutstandingValue ?? 0),
-            InvoiceOutstanding = Invoices(request).Sum(i => i.OutstandingValue ?? 0),
-            ForwardOutstanding = Forwards(request).Sum(f => f.OutstandingAmount ?? 0),
-            BorrowingOutstanding = Borrowings(request).Sum(b => b.OutstandingAmount ?? 0),
-            AdvanceOutstanding = Payments(request, RemittancePaymentType.Advance).Sum(p => p.OutstandingValue ?? 0),
-            EEFCOutstanding = Payments(request, RemittancePaymentType.EEFC).Sum(p => p.OutstandingValue ?? 0)
+            OrderOutstanding = Orders(r).Sum(o => o.OutstandingValue ?? 0),
+            InvoiceOutstanding = Invoices(r).Sum(i => i.OutstandingValue ?? 0),
+            ForwardOutstanding = Forwards(r).Sum(f => f.OutstandingAmount ?? 0),
+            BorrowingOutstanding = Borrowings(r).Sum(b => b.OutstandingAmount ?? 0),
+            AdvanceOutstanding = Payments(r, RemittancePaymentType.Advance).Sum(p => p.OutstandingValue ?? 0),
+            EEFCOutstanding = Payments(r, RemittancePaymentType.EEFC).Sum(p => p.OutstandingValue ?? 0)
         });
 
-        public QuarterMonthChartData GetOrderChartData(ReportRequest request) =>
-            QuarterMonth<QuarterMonthChartData>(null, Orders(request).Select(o => (o.OrderDate, (string)null, o.OrderValue)));
+        public QuarterMonthChartData GetOrderChartData(ReportRequest r) =>
+            QuarterMonth<QuarterMonthChartData>(null, Orders(r).Select(o => (o.OrderDate, (string)null, o.OrderValue)));
 
-        public QuarterMonthCurrencyChartData GetOrdersByCurrency(ReportRequest request) =>
-            QuarterMonth<QuarterMonthCurrencyChartData>(null, Orders(request).Select(o => (o.OrderDate, Code(o.CurrencyId), o.OrderValue)));
+        public QuarterMonthCurrencyChartData GetOrdersByCurrency(ReportRequest r) =>
+            QuarterMonth<QuarterMonthCurrencyChartData>(null, Orders(r).Select(o => (o.OrderDate, Code(o.CurrencyId), o.OrderValue)));
 
-        public Task<List<ChartData>> GetOrdersByTeam(ReportRequest request) =>
-            Task.FromResult(OrdersBy(request, db.MarketingUsers.ToDictionary(m => m.MarketingUserGuid, m => m.Name), o => o.MarketingUserGuid));
+        public Task<List<ChartData>> GetOrdersByTeam(ReportRequest r) =>
+            Done(OrdersBy(r, db.MarketingUsers.ToDictionary(m => m.MarketingUserGuid, m => m.Name), o => o.MarketingUserGuid));
 
-        public List<ChartData> GetOrdersByDivision(ReportRequest request) =>
-            OrdersBy(request, db.CompanyDivisions.ToDictionary(d => d.CompanyDivisionGuid, d => d.DivisionName), o => o.CompanyDivisionGuid);
+        public List<ChartData> GetOrdersByDivision(ReportRequest r) =>
+            OrdersBy(r, db.CompanyDivisions.ToDictionary(d => d.CompanyDivisionGuid, d => d.DivisionName), o => o.CompanyDivisionGuid);
 
-        public Task<List<ChartData>> GetOrdersByClient(ReportRequest request) =>
-            Task.FromResult(OrdersBy(request, db.Clients.ToDictionary(c => c.ClientGuid, c => c.ClientName), o => o.ClientGuid));
+        public Task<List<ChartData>> GetOrdersByClient(ReportRequest r) =>
+            Done(OrdersBy(r, db.Clients.ToDictionary(c => c.ClientGuid, c => c.ClientName), o => o.ClientGuid));
 
-        public Task<List<ChartData>> GetOrdersByClientOutstanding(ReportRequest request) =>
-            Task.FromResult(OrdersBy(request, db.Clients.ToDictionary(c => c.ClientGuid, c => c.ClientName), o => o.ClientGuid, o => o.OutstandingValue));
+        public Task<List<ChartData>> GetOrdersByClientOutstanding(ReportRequest r) =>
+            Done(OrdersBy(r, db.Clients.ToDictionary(c => c.ClientGuid, c => c.ClientName), o => o.ClientGuid, o => o.OutstandingValue));
 
-        public List<ChartData> GetOrdersByClientCountry(ReportRequest request)
+        public List<ChartData> GetOrdersByClientCountry(ReportRequest r)
         {
             var countries = db.Countries.ToDictionary(c => c.CountryId, c => c.CountryName);
-            return OrdersBy(request, db.Clients.ToDictionary(c => c.ClientGuid, c => c.CountryId is int id ? countries.GetValueOrDefault(id) : null), o => o.ClientGuid);
+            return OrdersBy(r, db.Clients.ToDictionary(c => c.ClientGuid, c => c.CountryId is int id ? countries.GetValueOrDefault(id) : null), o => o.ClientGuid);
         }
 
-        public Task<List<ChartData>> GetOrdersByProduct(ReportRequest request) =>
-            Task.FromResult(OrdersBy(request, db.Products.ToDictionary(p => p.ProductGuid, p => p.ProductName), o => o.ProductGuid));
+        public Task<List<ChartData>> GetOrdersByProduct(ReportRequest r) =>
+            Done(OrdersBy(r, db.Products.ToDictionary(p => p.ProductGuid, p => p.ProductName), o => o.ProductGuid));
 
         /// <summary>Projected exposure, actual orders, and actual less projected, by month and quarter.</summary>
-        public Task<List<QuarterMonthChartData>> GetVarianceData(ReportRequest request)
+        public Task<List<QuarterMonthChartData>> GetVarianceData(ReportRequest r)
         {
-            var projected = Projected(request);
-            var actual = Orders(request).Select(o => (o.OrderDate, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue)).ToList();
-            return Task.FromResult(new List<QuarterMonthChartData>
+            var projected = Projected(r);
+            var actual = Orders(r).Select(o => (o.OrderDate, Code(o.CurrencyId), Sign(o.ContractType) * o.OrderValue)).ToList();
+            return Done(new List<QuarterMonthChartData>
             {
                 QuarterMonth<QuarterMonthChartData>("Projected", projected),
                 QuarterMonth<QuarterMonthChartData>("Actual", actual),
@@ -297,85 +299,85 @@ namespace LanneDor.MELTANIA.BusinessObjects
             });
         }
 
-        public Task<List<ChartData>> GetHedgeRatio(ReportRequest request)
+        public Task<List<ChartData>> GetHedgeRatio(ReportRequest r)
         {
-            var cover = Cover(request);
-            return Task.FromResult(cover.Select(c => c.Label).Distinct().Where(l => Sum(cover, l, "Exposure") != 0)
+            var cover = Cover(r);
+            return Done(cover.Select(c => c.Label).Distinct().Where(l => Sum(cover, l, "Exposure") != 0)
                 .Select(l => new ChartData { Label = l, Value = Ratio(Sum(cover, l, "Hedged"), Sum(cover, l, "Exposure")) }).ToList());
         }
 
-        public Task<CurrencyGroupDataList> GetHedgeAnticipatedByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
-            Projected(request).Select(p => new P(p.Group, Period(p.Date, request), "Exposure", p.Value))
-            .Concat(Forwards(request, f => f.MaturityDate).Select(f => new P(Code(f.CurrencyId), Period(f.MaturityDate, request), "Hedged", Sign(f.ContractType) * f.OutstandingAmount)))));
+        public Task<CurrencyGroupDataList> GetHedgeAnticipatedByDateType(ReportRequest r) => Done(Nested<CurrencyGroupDataList>(
+            Projected(r).Select(p => new P(p.Group, Period(p.Date, r), "Exposure", p.Value))
+            .Concat(Forwards(r, f => f.MaturityDate).Select(f => new P(Code(f.CurrencyId), Period(f.MaturityDate, r), "Hedged", Sign(f.ContractType) * f.OutstandingAmount)))));
 
-        public Task<CurrencyGroupDataList> GetHedgeOrderByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
-            Orders(request, o => o.DueDate ?? o.OrderDate).Where(o => o.OutstandingValue > 0)
-            .SelectMany(o => Pair(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, request), Sign(o.ContractType) * o.OutstandingValue, Sign(o.ContractType) * o.HedgedValue))));
+        public Task<CurrencyGroupDataList> GetHedgeOrderByDateType(ReportRequest r) => Done(Nested<CurrencyGroupDataList>(
+            Orders(r, o => o.DueDate ?? o.OrderDate).Where(o => o.OutstandingValue > 0)
+            .SelectMany(o => Pair(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, r), Sign(o.ContractType) * o.OutstandingValue, Sign(o.ContractType) * o.HedgedValue))));
 
-        public Task<CurrencyGroupDataList> GetHedgeInvoiceByDateType(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
-            Invoices(request, i => i.DueDate ?? i.InvoiceDate).Where(i => i.OutstandingValue > 0)
-            .SelectMany(i => Pair(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, request), Sign(i.ContractType) * i.OutstandingValue, Sign(i.ContractType) * i.HedgedValue))));
+        public Task<CurrencyGroupDataList> GetHedgeInvoiceByDateType(ReportRequest r) => Done(Nested<CurrencyGroupDataList>(
+            Invoices(r, i => i.DueDate ?? i.InvoiceDate).Where(i => i.OutstandingValue > 0)
+            .SelectMany(i => Pair(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, r), Sign(i.ContractType) * i.OutstandingValue, Sign(i.ContractType) * i.HedgedValue))));
 
         /// <summary>By currency: open exposure and forwards and options outstanding, each by contract type.</summary>
-        public Task<HedgeCurrencyGroupDataList> GetCurrencywiseHedge(ReportRequest request) => Task.FromResult(Nested<HedgeCurrencyGroupDataList>(
-            Orders(request).Select(o => new P(Code(o.CurrencyId), "Exposure", o.ContractType.ToString(), o.OutstandingValue))
-            .Concat(Invoices(request).Select(i => new P(Code(i.CurrencyId), "Exposure", i.ContractType.ToString(), i.OutstandingValue)))
-            .Concat(Forwards(request).Select(f => new P(Code(f.CurrencyId), f.ForwardType.ToString(), f.ContractType.ToString(), f.OutstandingAmount)))));
+        public Task<HedgeCurrencyGroupDataList> GetCurrencywiseHedge(ReportRequest r) => Done(Nested<HedgeCurrencyGroupDataList>(
+            Orders(r).Select(o => new P(Code(o.CurrencyId), "Exposure", o.ContractType.ToString(), o.OutstandingValue))
+            .Concat(Invoices(r).Select(i => new P(Code(i.CurrencyId), "Exposure", i.ContractType.ToString(), i.OutstandingValue)))
+            .Concat(Forwards(r).Select(f => new P(Code(f.CurrencyId), f.ForwardType.ToString(), f.ContractType.ToString(), f.OutstandingAmount)))));
 
-        public async Task<HedgeCurrencyGroupDataList> GetCurrencywiseHedgeMTM(ReportRequest request)
+        public async Task<HedgeCurrencyGroupDataList> GetCurrencywiseHedgeMTM(ReportRequest r)
         {
             await LoadRates();
-            return Nested<HedgeCurrencyGroupDataList>(Forwards(request).Select(f => new P(Code(f.CurrencyId), f.ForwardType.ToString(), f.ContractType.ToString(), Mtm(f))));
+            return Nested<HedgeCurrencyGroupDataList>(Forwards(r).Select(f => new P(Code(f.CurrencyId), f.ForwardType.ToString(), f.ContractType.ToString(), Mtm(f))));
         }
 
-        public Task<List<ChartData>> GetBorrowingsByCurrency(ReportRequest request) =>
-            Task.FromResult(Chart(Borrowings(request), b => Code(b.CurrencyId), b => b.OutstandingAmount, b => b.Category.ToString()));
+        public Task<List<ChartData>> GetBorrowingsByCurrency(ReportRequest r) =>
+            Done(Chart(Borrowings(r), b => Code(b.CurrencyId), b => b.OutstandingAmount, b => b.Category.ToString()));
 
-        public Task<List<ChartData>> GetForwardsOptionsByCurrency(ReportRequest request) =>
-            Task.FromResult(Chart(Forwards(request), f => Code(f.CurrencyId), f => f.OutstandingAmount, f => f.ForwardType.ToString()));
+        public Task<List<ChartData>> GetForwardsOptionsByCurrency(ReportRequest r) =>
+            Done(Chart(Forwards(r), f => Code(f.CurrencyId), f => f.OutstandingAmount, f => f.ForwardType.ToString()));
 
-        public Task<List<ChartData>> GetForwardHedging(ReportRequest request) => Task.FromResult(Chart(Forwards(request, f => f.MaturityDate).Where(f => f.OutstandingAmount > 0),
-            f => Period(f.MaturityDate, request), f => f.OutstandingAmount, f => Code(f.CurrencyId)));
+        public Task<List<ChartData>> GetForwardHedging(ReportRequest r) => Done(Chart(Forwards(r, f => f.MaturityDate).Where(f => f.OutstandingAmount > 0),
+            f => Period(f.MaturityDate, r), f => f.OutstandingAmount, f => Code(f.CurrencyId)));
 
-        public Task<List<ChartData>> GetForwardsUtilisedCancelledByCurrency(ReportRequest request) => Task.FromResult(Chart(Forwards(request).SelectMany(f => new[]
+        public Task<List<ChartData>> GetForwardsUtilisedCancelledByCurrency(ReportRequest r) => Done(Chart(Forwards(r).SelectMany(f => new[]
         {
             new P(null, Code(f.CurrencyId), "Utilised", f.UtilisedAmount), new P(null, Code(f.CurrencyId), "Cancelled", f.CancelledAmount)
         })));
 
-        public Task<HedgeCurrencyGroupDataList> GetForwardOptionOutstandingsByBank(ReportRequest request) => ByBank(request, f => f.OutstandingAmount);
+        public Task<HedgeCurrencyGroupDataList> GetForwardOptionOutstandingsByBank(ReportRequest r) => ByBank(r, f => f.OutstandingAmount);
 
-        public Task<HedgeCurrencyGroupDataList> GetForwardOptionUtilisedByBank(ReportRequest request) => ByBank(request, f => f.UtilisedAmount);
+        public Task<HedgeCurrencyGroupDataList> GetForwardOptionUtilisedByBank(ReportRequest r) => ByBank(r, f => f.UtilisedAmount);
 
-        public Task<HedgeCurrencyGroupDataList> GetForwardOptionCancelledByBank(ReportRequest request) => ByBank(request, f => f.CancelledAmount);
+        public Task<HedgeCurrencyGroupDataList> GetForwardOptionCancelledByBank(ReportRequest r) => ByBank(r, f => f.CancelledAmount);
 
-        public async Task<List<ChartData>> GetForwardMTMLimitByBank(ReportRequest request)
+        public async Task<List<ChartData>> GetForwardMTMLimitByBank(ReportRequest r)
         {
             await LoadRates();
             var names = BankNames();
-            return Chart(Forwards(request).Select(f => new P(null, Of(names, f.BankGuid), "MTM", Mtm(f)))
-                .Concat(Banks(request).Select(b => new P(null, Of(names, b.BankGuid), "Limit", b.ForwardLimit))));
+            return Chart(Forwards(r).Select(f => new P(null, Of(names, f.BankGuid), "MTM", Mtm(f)))
+                .Concat(Banks(r).Select(b => new P(null, Of(names, b.BankGuid), "Limit", b.ForwardLimit))));
         }
 
         /// <summary>Borrowings outstanding in INR (at their own exchange rate, else live spot) against each bank's borrowing limit.</summary>
-        public async Task<List<ChartData>> GetBorowingOutstandingLimitByBank(ReportRequest request)
+        public async Task<List<ChartData>> GetBorowingOutstandingLimitByBank(ReportRequest r)
         {
             await LoadRates();
             var names = BankNames();
-            return Chart(Borrowings(request).Select(b => new P(null, Of(names, b.BankGuid), "Outstanding",
+            return Chart(Borrowings(r).Select(b => new P(null, Of(names, b.BankGuid), "Outstanding",
                     b.OutstandingAmount * (b.ExchangeRate ?? Rate(Code(b.CurrencyId), DateTime.Today, b.ContractType))))
-                .Concat(Banks(request).Select(b => new P(null, Of(names, b.BankGuid), "Limit", b.BorrowingLimit))));
+                .Concat(Banks(r).Select(b => new P(null, Of(names, b.BankGuid), "Limit", b.BorrowingLimit))));
         }
 
         /// <summary>By currency and period of the due date: orders and invoices outstanding by contract type, borrowings to repay.</summary>
-        public Task<CurrencyGroupDataList> GetCashflowData(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(
-            Orders(request, o => o.DueDate ?? o.OrderDate).Select(o => new P(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, request), o.ContractType.ToString(), o.OutstandingValue))
-            .Concat(Invoices(request, i => i.DueDate ?? i.InvoiceDate).Select(i => new P(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, request), i.ContractType.ToString(), i.OutstandingValue)))
-            .Concat(Borrowings(request, b => b.DueDate ?? b.BorrowingDate).Select(b => new P(Code(b.CurrencyId), Period(b.DueDate ?? b.BorrowingDate, request), "Borrowing", b.OutstandingAmount)))));
+        public Task<CurrencyGroupDataList> GetCashflowData(ReportRequest r) => Done(Nested<CurrencyGroupDataList>(
+            Orders(r, o => o.DueDate ?? o.OrderDate).Select(o => new P(Code(o.CurrencyId), Period(o.DueDate ?? o.OrderDate, r), o.ContractType.ToString(), o.OutstandingValue))
+            .Concat(Invoices(r, i => i.DueDate ?? i.InvoiceDate).Select(i => new P(Code(i.CurrencyId), Period(i.DueDate ?? i.InvoiceDate, r), i.ContractType.ToString(), i.OutstandingValue)))
+            .Concat(Borrowings(r, b => b.DueDate ?? b.BorrowingDate).Select(b => new P(Code(b.CurrencyId), Period(b.DueDate ?? b.BorrowingDate, r), "Borrowing", b.OutstandingAmount)))));
 
-        public async Task<List<RiskManagementData>> GetRiskManagementData(ReportRequest request)
+        public async Task<List<RiskManagementData>> GetRiskManagementData(ReportRequest r)
         {
             await LoadRates();
-            var cover = Cover(request);
+            var cover = Cover(r);
             return cover.Select(c => c.Label).Distinct().Select(l =>
             {
                 decimal exposure = Sum(cover, l, "Exposure"), hedged = Sum(cover, l, "Hedged");
@@ -388,55 +390,55 @@ namespace LanneDor.MELTANIA.BusinessObjects
             }).ToList();
         }
 
-        public Task<CurrencyGroupDataList> GetGainLossData(ReportRequest request) => Task.FromResult(Nested<CurrencyGroupDataList>(Realisations(request)));
+        public Task<CurrencyGroupDataList> GetGainLossData(ReportRequest r) => Done(Nested<CurrencyGroupDataList>(Realisations(r)));
 
-        public async Task<List<ChartData>> GetUnrealisedGainLossData(ReportRequest request)
+        public async Task<List<ChartData>> GetUnrealisedGainLossData(ReportRequest r)
         {
             await LoadRates();
-            return Chart(Forwards(request), f => Code(f.CurrencyId), f => Mtm(f), f => f.ForwardType.ToString());
+            return Chart(Forwards(r), f => Code(f.CurrencyId), f => Mtm(f), f => f.ForwardType.ToString());
         }
 
         /// <summary>By currency: the budget, forward, realised and live spot rates, weighted by amount, and the gain or loss realised and unrealised.</summary>
-        public async Task<List<GainLossData>> GetGainLossRates(ReportRequest request)
+        public async Task<List<GainLossData>> GetGainLossRates(ReportRequest r)
         {
             await LoadRates();
-            var orders = Orders(request).ToLookup(o => Code(o.CurrencyId));
-            var forwards = Forwards(request).ToLookup(f => Code(f.CurrencyId));
-            var uses = Uses(request).ToLookup(u => Code(u.Forward.CurrencyId));
-            var realised = Realisations(request).ToList();
+            var orders = Orders(r).ToLookup(o => Code(o.CurrencyId));
+            var forwards = Forwards(r).ToLookup(f => Code(f.CurrencyId));
+            var uses = Uses(r).ToLookup(u => Code(u.Forward.CurrencyId));
+            var realised = Realisations(r).ToList();
             return orders.Select(g => g.Key).Union(forwards.Select(g => g.Key)).Union(uses.Select(g => g.Key)).OrderBy(c => c).Select(c => new GainLossData
             {
                 CurrencyCode = c,
                 BudgetRate = Average(orders[c], o => o.OrderValue, o => o.BudgetRate),
                 ForwardRate = Average(forwards[c], f => f.ForwardAmount, f => f.ForwardRate),
                 RealisedRate = Average(uses[c], u => u.Row.Amount, u => u.Row.Rate),
-                SpotRate = Rate(c, DateTime.Today, request.ContractType ?? ContractType.Export),
+                SpotRate = Rate(c, DateTime.Today, r.ContractType ?? ContractType.Export),
                 Realised = realised.Where(p => p.Outer == c).Sum(p => p.Value ?? 0),
                 Unrealised = forwards[c].Sum(Mtm)
             }).ToList();
         }
 
-        public async Task<GainLossList> GetTreasuryGainLoss(ReportRequest request)
+        public async Task<GainLossList> GetTreasuryGainLoss(ReportRequest r)
         {
-            var data = await GetGainLossRates(request);
+            var data = await GetGainLossRates(r);
             var list = new GainLossList { Data = data, Realised = data.Sum(d => d.Realised), Unrealised = data.Sum(d => d.Unrealised) };
             list.Total = list.Realised + list.Unrealised;
             return list;
         }
 
-        public Task<List<ChartData>> GetEEFCAndAdvance(ReportRequest request) => Task.FromResult(Chart(
-            Payments(request, RemittancePaymentType.EEFC).Concat(Payments(request, RemittancePaymentType.Advance)),
+        public Task<List<ChartData>> GetEEFCAndAdvance(ReportRequest r) => Done(Chart(
+            Payments(r, RemittancePaymentType.EEFC).Concat(Payments(r, RemittancePaymentType.Advance)),
             p => Code(p.CurrencyId), p => p.OutstandingValue, p => p.RemittancePaymentType.ToString()));
 
         /// <summary>By period of maturity or due date: forwards and borrowings outstanding by currency.</summary>
-        public Task<PeriodGroupReport> GetForwardBorrowingOutstandingSummary(ReportRequest request) => Task.FromResult(Nested<PeriodGroupReport>(
-            Forwards(request, f => f.MaturityDate).Where(f => f.OutstandingAmount > 0).Select(f => new P(Period(f.MaturityDate, request), Code(f.CurrencyId), "Forward", f.OutstandingAmount))
-            .Concat(Borrowings(request, b => b.DueDate ?? b.BorrowingDate).Where(b => b.OutstandingAmount > 0)
-                .Select(b => new P(Period(b.DueDate ?? b.BorrowingDate, request), Code(b.CurrencyId), "Borrowing", b.OutstandingAmount)))));
+        public Task<PeriodGroupReport> GetForwardBorrowingOutstandingSummary(ReportRequest r) => Done(Nested<PeriodGroupReport>(
+            Forwards(r, f => f.MaturityDate).Where(f => f.OutstandingAmount > 0).Select(f => new P(Period(f.MaturityDate, r), Code(f.CurrencyId), "Forward", f.OutstandingAmount))
+            .Concat(Borrowings(r, b => b.DueDate ?? b.BorrowingDate).Where(b => b.OutstandingAmount > 0)
+                .Select(b => new P(Period(b.DueDate ?? b.BorrowingDate, r), Code(b.CurrencyId), "Borrowing", b.OutstandingAmount)))));
 
         /// <summary>By period of due date: invoices outstanding by currency and contract type.</summary>
-        public Task<PeriodGroupReport> GetInvoiceOutstandingSummary(ReportRequest request) => Task.FromResult(Nested<PeriodGroupReport>(
-            Invoices(request, i => i.DueDate ?? i.InvoiceDate).Where(i => i.OutstandingValue > 0)
-            .Select(i => new P(Period(i.DueDate ?? i.InvoiceDate, request), Code(i.CurrencyId), i.ContractType.ToString(), i.OutstandingValue))));
+        public Task<PeriodGroupReport> GetInvoiceOutstandingSummary(ReportRequest r) => Done(Nested<PeriodGroupReport>(
+            Invoices(r, i => i.DueDate ?? i.InvoiceDate).Where(i => i.OutstandingValue > 0)
+            .Select(i => new P(Period(i.DueDate ?? i.InvoiceDate, r), Code(i.CurrencyId), i.ContractType.ToString(), i.OutstandingValue))));
     }
 }

@@ -23,6 +23,8 @@ namespace LanneDor.MELTANIA.Common
 
     public enum ContractType { Export = 1, Import = 2 }
 
+    public enum OptionType { Call = 1, Put = 2 }
+
     public enum TradeType { Export = 1, Import = 2 }
 
     public enum TransactionType { Nil = 0, PCFC = 1, PSCFC = 2, BuyersCredit = 3, SuppliersCredit = 4, ECB = 5 }

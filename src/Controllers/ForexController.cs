@@ -126,6 +126,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [AuthorizeModule(Module.ANALYTICS)]
         [Route("api/forex/calcperformancerealisation")]
         [HttpPost]
+        [Consumes("multipart/form-data")]
         public async Task<ActionResult<List<PerformanceRealisationCalc>>> CalcPerformanceRealisation(IFormFile file)
         {
             // The upload is read as an XLSX workbook; the stream is disposed when the action

@@ -13,10 +13,7 @@ using LanneDor.MELTANIA.ViewModels;
 
 namespace LanneDor.MELTANIA.BusinessObjects
 {
-    /// <summary>
-    /// Live rates come from the cache (the rate feed's JSON list under AppSetting.LiveRateKey), the spot history from
-    /// the ForexRates table. Bids are the rates an exporter sells at, asks the rates an importer buys at.
-    /// </summary>
+    /// <summary>Live rates from the cache (the feed's JSON list), spot history from ForexRates. Exports sell at the bid, imports buy at the ask.</summary>
     public class ForexBO : IForex
     {
         private readonly MeltaniaContext db;
@@ -35,7 +32,6 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         private static decimal Side(ForexRate rate, ContractType? type) => type == ContractType.Import ? rate.Ask : rate.Bid;
 
-        /// <summary>+1 for an export (selling the currency), -1 for an import.</summary>
         private static decimal Sign(ContractType? type) => type == ContractType.Import ? -1 : 1;
 
         private static List<ForexRate> Parse(string json) => string.IsNullOrEmpty(json) ? new() : JsonConvert.DeserializeObject<List<ForexRate>>(json, Helper.GetJsonSettings());
@@ -55,10 +51,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         /// <summary>Month m of a quote matures on the last day of the m-th month after the quote's month.</summary>
         private static DateTime MonthEnd(DateTime date, int month) => new DateTime(date.Year, date.Month, 1).AddMonths(month + 1).AddDays(-1);
 
-        /// <summary>
-        /// Forward rate = spot + forward points, the points interpolated linearly in days between the month-end forwards
-        /// either side of the date (flat past the last month).
-        /// </summary>
+        /// <summary>Forward rate = spot + forward points, interpolated linearly in days between the month-ends around the date (flat past the last).</summary>
         private static ForexRate Forward(List<ForexRate> curve, DateTime date)
         {
             var prev = curve.FirstOrDefault(r => r.Month == 0);
@@ -146,8 +139,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public Task<List<BackTestingCalcResponse>> CalcBackTesting(Calculator request)
         {
-            // The rule: the whole period's monthly exposure of Amount is hedged at the first stored rate of the period;
-            // each month settles at its last stored rate. Gain = ±(hedged rate − settlement rate) × Amount.
+            // A monthly exposure of Amount hedged at the period's first rate, settled at each month's last: gain = ±(hedged − settled) × Amount.
             var rows = History(request.CurrencyName).Where(r => r.RateDate >= request.FromDate && r.RateDate <= request.ToDate).OrderBy(r => r.RateDate).ToList();
             if (rows.Count == 0) { return Task.FromResult(new List<BackTestingCalcResponse>()); }
             var hedged = Side(rows[0], request.ContractType);
@@ -160,8 +152,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public Task<List<PerformanceRealisationCalc>> CalcPerformanceRealisation(DataTable dataTable)
         {
-            // Each row (columns Date, CurrencyName, ContractType, Amount, RealisedRate) against the stored spot of its
-            // date: gain = ±(realised rate − market rate) × Amount.
+            // Columns Date, CurrencyName, ContractType, Amount, RealisedRate; gain = ±(realised − that date's spot) × Amount.
             var list = new List<PerformanceRealisationCalc>();
             foreach (DataRow row in dataTable.Rows)
             {
@@ -182,8 +173,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public async Task<FutureMTMCalcResponse> CalcFutureMTM(FutureMTMCalc request)
         {
-            // MTM = ±(contract rate − live forward rate of the maturity) × Amount, closing out on the other side
-            // (an export contract is bought back at the ask, an import one sold at the bid).
+            // MTM = ±(contract rate − live forward of the maturity) × Amount, closed out on the other side (export at the ask).
             var curve = await Live(request.CurrencyName).ConfigureAwait(false);
             foreach (var contract in request.Contracts)
             {
@@ -209,7 +199,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public async Task<EDCPremiumCalc> CalcEDCPremuim(string currencyName, ContractType contractType, DateTime date)
         {
-            // Premium = the forward points between today's spot and the date: forward rate − spot rate.
+            // Premium = forward points from spot to the date = forward rate − spot rate.
             var curve = await Live(currencyName).ConfigureAwait(false);
             var forward = Forward(curve, date);
             if (forward == null) { return null; }

@@ -1,9 +1,7 @@
-// Stands in for the market-rate service outside the program: reads a CSV of quotes the user gives
-// (Pair,Month,Bid,Ask,Open,High,Low,Close,Date; month 0 is spot with the day's open, high, low and close,
-// 1 to 12 the month-end forwards), writes the newest quote of each pair and month as the live list (a JSON
-// string of List<ForexRate> under AppSetting:LiveRateKey, through CacheHelper) and the spot quotes into the
-// ForexRates history, replacing a stored quote of the same pair and date.
-// Usage: dotnet run --project stubs/RateFeed -- quotes.csv [path/to/appsettings.json] [--Key=Value overrides]
+// Stands in for the market-rate service: reads the user's CSV of quotes (Pair,Month,Bid,Ask,Open,High,Low,Close,Date;
+// month 0 is spot with the day's OHLC, 1 to 12 the month-end forwards), writes the newest quote of each pair and month
+// to the cache as the live list and stores the spot quotes as history (replacing a stored one of the same pair and day).
+// Run: dotnet run --project stubs/RateFeed -- quotes.csv [appsettings.json] [--Key=Value ...]
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.StackExchangeRedis;
@@ -15,7 +13,7 @@ using LanneDor.MELTANIA.DataAccessObjects;
 
 var csv = Path.GetFullPath(args[0]);
 var settings = Path.GetFullPath(args.Length > 1 && !args[1].StartsWith("--") ? args[1] : "src/appsettings.json");
-// The program's relative paths (the SQLite file) are read from its own folder, as the program runs there.
+// Relative paths (the SQLite file) as the program reads them, from its own folder.
 Directory.SetCurrentDirectory(Path.GetDirectoryName(settings));
 var config = new ConfigurationBuilder().AddJsonFile(settings).AddCommandLine(args.Where(a => a.StartsWith("--")).ToArray()).Build();
 

@@ -48,8 +48,8 @@ namespace LanneDor.MELTANIA.BusinessObjects
             return db.ForexRates.Where(r => r.CurrencyName == pair && r.Month == 0);
         }
 
-        /// <summary>Month m of a quote matures on the last day of the m-th month after the quote's month.</summary>
-        private static DateTime MonthEnd(DateTime date, int month) => new DateTime(date.Year, date.Month, 1).AddMonths(month + 1).AddDays(-1);
+        /// <summary>Month m of a quote matures at a month's end: 1 is the quote's own month, 2 the next.</summary>
+        private static DateTime MonthEnd(DateTime date, int month) => new DateTime(date.Year, date.Month, 1).AddMonths(month).AddDays(-1);
 
         /// <summary>Forward rate = spot + forward points, interpolated linearly in days between the month-ends around the date (flat past the last).</summary>
         private static ForexRate Forward(List<ForexRate> curve, DateTime date)
@@ -64,7 +64,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
                 var to = (MonthEnd(spotDate, rate.Month) - spotDate).TotalDays;
                 if (days <= to)
                 {
-                    var w = (decimal)((days - from) / (to - from));
+                    var w = to > from ? (decimal)((days - from) / (to - from)) : 1;
                     return new ForexRate { CurrencyName = rate.CurrencyName, Month = rate.Month, RateDate = date.Date, Bid = prev.Bid + w * (rate.Bid - prev.Bid), Ask = prev.Ask + w * (rate.Ask - prev.Ask) };
                 }
                 prev = rate;

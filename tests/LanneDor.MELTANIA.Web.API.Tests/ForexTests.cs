@@ -27,7 +27,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             api = factory;
         }
 
-        private static DateTime MonthEnd(int month) => new DateTime(Today.Year, Today.Month, 1).AddMonths(month + 1).AddDays(-1);
+        private static DateTime MonthEnd(int month) => new DateTime(Today.Year, Today.Month, 1).AddMonths(month).AddDays(-1);
 
         // Live: spot 80/80.1, month m at spot + m. History, i + 1 days back: bid, low, close 81 + i/10; ask + 0.1, high + 3.
         private async Task<string> Feed(string key = null)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Distributed;
-using Newtonsoft.Json;
 using LanneDor.MELTANIA.BusinessObjects.Interfaces;
 using LanneDor.MELTANIA.Common;
 using LanneDor.MELTANIA.DataAccessObjects;
@@ -14,7 +12,7 @@ using LanneDor.MELTANIA.ViewModels.Report;
 namespace LanneDor.MELTANIA.BusinessObjects
 {
     /// <summary>
-    /// Reports and dashboard charts over the signed-in tenant's transactions: each reads the rows the r selects,
+    /// Reports and dashboard charts over the signed-in tenant's transactions: each reads the rows the request selects,
     /// takes their derived amounts from TransactionCalc and sums them in memory by a key. Amounts stay in their own
     /// currency (charts keep currencies apart as series or groups); where exposure meets hedges, imports count negative against
     /// exports. Gains, losses and MTM are in the base currency (INR).
@@ -22,16 +20,14 @@ namespace LanneDor.MELTANIA.BusinessObjects
     public class ReportBO : IReport
     {
         private readonly MeltaniaContext db;
-        private readonly AppSetting setting;
-        private readonly CacheHelper cacheHelper;
+        private readonly IForex iForex;
         private Dictionary<int, string> currencies;
         private List<ForexRate> liveRates = new();
 
-        public ReportBO(MeltaniaContext context, AppSetting appSetting, IDistributedCache cache)
+        public ReportBO(MeltaniaContext context, IForex forex)
         {
             db = context;
-            setting = appSetting;
-            cacheHelper = new(cache);
+            iForex = forex;
         }
 
         /// <summary>A point before summing: Outer is the group (currency, bank or period) of the reports that nest points.</summary>
@@ -117,11 +113,10 @@ namespace LanneDor.MELTANIA.BusinessObjects
             Quarters = Chart(rows, x => Period(x.Date, YearType.QUARTERLY), x => x.Value, x => x.Group)
         };
 
-        /// <summary>The live list the rate service keeps in the cache, read as LiveRateController reads it.</summary>
+        /// <summary>The live list the rate service keeps in the cache.</summary>
         private async Task LoadRates()
         {
-            var value = await cacheHelper.GetAsync<string>(setting.LiveRateKey).ConfigureAwait(false);
-            liveRates = string.IsNullOrEmpty(value) ? new() : JsonConvert.DeserializeObject<List<ForexRate>>(value, Helper.GetJsonSettings());
+            liveRates = await iForex.GetLiveRates().ConfigureAwait(false);
         }
 
         /// <summary>

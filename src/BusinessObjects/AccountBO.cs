@@ -57,7 +57,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public UserAuth SignIn(User user)
         {
-            var modules = (user.Modules ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<Module>).ToList();
+            var modules = user.Modules.ToModules();
             var claims = new[]
             {
                 new Claim("userrole", RoleName(user.UserRole)),

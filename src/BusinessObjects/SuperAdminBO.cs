@@ -131,7 +131,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         public Dictionary<int, string> GetCompanyModules(Guid companyGuid)
         {
             var modules = db.Companies.Where(c => c.CompanyGuid == companyGuid).Select(c => c.Modules).FirstOrDefault() ?? "";
-            return ToModules(modules.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<Module>));
+            return ToModules(modules.ToModules());
         }
 
         /// <summary>Each with the company it asked for.</summary>

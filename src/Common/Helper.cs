@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.Net.Mail;
 using System.Security.Cryptography;
@@ -37,6 +39,12 @@ namespace LanneDor.MELTANIA.Common
         {
             var words = Regex.Replace(value.Replace('_', ' '), "(?<=[a-z])(?=[A-Z])", " ");
             return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(words.ToLowerInvariant());
+        }
+
+        /// <summary>The modules of a comma-separated list of Module names, as companies and users store them.</summary>
+        public static List<Module> ToModules(this string modules)
+        {
+            return (modules ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Enum.Parse<Module>).Distinct().ToList();
         }
 
         /// <summary>Sends one HTML mail through the SMTP settings; a pickup folder in settings takes the place of a server.</summary>

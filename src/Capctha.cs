@@ -20,7 +20,7 @@ namespace LanneDor.MELTANIA.Web.API
                 using (var stream = new MemoryStream())
                 {
                     image.Save(stream, ImageFormat.Png);
-                    return stream.GetBuffer();
+                    return stream.ToArray();
                 }
             }
         }

@@ -1,16 +1,20 @@
 using System.Linq;
+using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
+using Newtonsoft.Json;
 using LanneDor.MELTANIA.BusinessObjects;
 using LanneDor.MELTANIA.BusinessObjects.Interfaces;
 using LanneDor.MELTANIA.Common;
 using LanneDor.MELTANIA.DataAccessObjects;
+using LanneDor.MELTANIA.ViewModels;
 
 namespace LanneDor.MELTANIA.Web.API
 {
@@ -40,6 +44,17 @@ namespace LanneDor.MELTANIA.Web.API
                     ValidateAudience = false,
                     ValidateIssuerSigningKey = true,
                     IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(appSetting.JwtKey))
+                };
+                // A call without a valid token gets the same Error body that AuthorizeRole gives.
+                options.Events = new JwtBearerEvents
+                {
+                    OnChallenge = context =>
+                    {
+                        context.HandleResponse();
+                        context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                        context.Response.ContentType = "application/json";
+                        return context.Response.WriteAsync(JsonConvert.SerializeObject(new Error { message = "Unauthorized Access", code = context.Response.StatusCode }));
+                    }
                 };
             });
 

@@ -50,8 +50,11 @@ namespace LanneDor.MELTANIA.BusinessObjects
             };
         }
 
-        /// <summary>Reads every row into a model: a new one, or with numberField the tenant's record of that number.</summary>
-        private List<T> Read<T>(DataTable dataTable, string numberField = null) where T : Entity, new()
+        /// <summary>
+        /// Reads every row into a model: a new one, or with numberField the tenant's record of that number among records.
+        /// A blank required reference column is refused like an unknown one.
+        /// </summary>
+        private List<T> Read<T>(DataTable dataTable, string numberField = null, IQueryable<T> records = null, string required = null) where T : Entity, new()
         {
             var models = new List<T>();
             for (var i = 0; i < dataTable.Rows.Count; i++)
@@ -62,13 +65,13 @@ namespace LanneDor.MELTANIA.BusinessObjects
                 if (numberField != null)
                 {
                     var number = dataTable.Columns.Contains(numberField) ? row[numberField] as string : null;
-                    model = db.Set<T>().AsNoTracking().FirstOrDefault(e => EF.Property<string>(e, numberField) == number)
+                    model = (records ?? db.Set<T>()).AsNoTracking().FirstOrDefault(e => EF.Property<string>(e, numberField) == number)
                         ?? throw new ExceptionEx($"Row {rowNo}: {numberField} '{number}' does not exist.");
                 }
                 foreach (DataColumn column in dataTable.Columns)
                 {
-                    var text = (row[column] as string)?.Trim();
-                    if (string.IsNullOrEmpty(text)) { continue; }
+                    var text = (row[column] as string)?.Trim() ?? "";
+                    if (text == "" && !column.ColumnName.Equals(required, StringComparison.OrdinalIgnoreCase)) { continue; }
                     var property = typeof(T).GetProperty(column.ColumnName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
                     if (property == null && references.TryGetValue(column.ColumnName, out var reference) && typeof(T).GetProperty(reference.Field) is PropertyInfo field)
                     {
@@ -113,14 +116,14 @@ namespace LanneDor.MELTANIA.BusinessObjects
 
         public Task ProcessOrderExcelData(DataTable dataTable) => EachAsync(Read<Order>(dataTable), transaction.SaveOrder);
         public Task ProcessOrderUpdateExcelData(DataTable dataTable) => EachAsync(Read<Order>(dataTable, nameof(Order.OrderNo)), transaction.SaveOrder);
-        public Task ProcessShipmentExcelData(DataTable dataTable) => SaveShipments(Read<Shipment>(dataTable));
+        public Task ProcessShipmentExcelData(DataTable dataTable) => SaveShipments(Read<Shipment>(dataTable, required: "OrderNo"));
         public Task ProcessShipmentUpdateExcelData(DataTable dataTable) => SaveShipments(Read<Shipment>(dataTable, nameof(Shipment.ShipmentNo)));
         public Task ProcessInvoiceExcelData(DataTable dataTable) => EachAsync(Read<Invoice>(dataTable), transaction.SaveInvoice);
         public Task ProcessInvoiceUpdateExcelData(DataTable dataTable) => EachAsync(Read<Invoice>(dataTable, nameof(Invoice.InvoiceNo)), transaction.SaveInvoice);
         public Task ProcessForwardOptionExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwards(Read<Forward>(dataTable), forwardType);
-        public Task ProcessForwardOptionUpdateExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwards(Read<Forward>(dataTable, nameof(Forward.DealNo)), forwardType);
-        public Task ProcessForwardItemExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwardItems(Read<ForwardItem>(dataTable));
-        public Task ProcessForwardItemUpdateExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwardItems(Read<ForwardItem>(dataTable));
+        public Task ProcessForwardOptionUpdateExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwards(Read(dataTable, nameof(Forward.DealNo), db.Forwards.Where(f => f.ForwardType == forwardType)), forwardType);
+        public Task ProcessForwardItemExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwardItems(Read<ForwardItem>(dataTable, required: "DealNo"));
+        public Task ProcessForwardItemUpdateExcelData(DataTable dataTable, ForwardType forwardType) => SaveForwardItems(Read<ForwardItem>(dataTable, required: "DealNo"));
         public Task ProcessBorrowingExcelData(DataTable dataTable) => Each(Read<Borrowing>(dataTable), m => transaction.SaveBorrowing(m));
         public Task ProcessBorrowingUpdateExcelData(DataTable dataTable) => Each(Read<Borrowing>(dataTable, nameof(Borrowing.LoanNo)), m => transaction.SaveBorrowing(m));
 
@@ -134,9 +137,9 @@ namespace LanneDor.MELTANIA.BusinessObjects
         }
 
         public Task ProcessCompanyExcelData(DataTable dataTable) => Each(Read<Company>(dataTable), m => admin.SaveCompany(m));
-        public Task ProcessCompanyAddressExcelData(DataTable dataTable) => Each(Read<Address>(dataTable), m => admin.SaveCompanyAddress(m.CompanyGuid.Value, m));
-        public Task ProcessCompanyDivisionExcelData(DataTable dataTable) => Each(Read<CompanyDivision>(dataTable), m => admin.SaveCompanyDivision(m.CompanyGuid.Value, m));
-        public Task ProcessMarketingUserExcelData(DataTable dataTable) => Each(Read<MarketingUser>(dataTable), m => admin.SaveMarketingUser(m.CompanyDivisionGuid.Value, m));
+        public Task ProcessCompanyAddressExcelData(DataTable dataTable) => Each(Read<Address>(dataTable, required: "CompanyName"), m => admin.SaveCompanyAddress(m.CompanyGuid.Value, m));
+        public Task ProcessCompanyDivisionExcelData(DataTable dataTable) => Each(Read<CompanyDivision>(dataTable, required: "CompanyName"), m => admin.SaveCompanyDivision(m.CompanyGuid.Value, m));
+        public Task ProcessMarketingUserExcelData(DataTable dataTable) => Each(Read<MarketingUser>(dataTable, required: "DivisionName"), m => admin.SaveMarketingUser(m.CompanyDivisionGuid.Value, m));
         public Task ProcessClientExcelData(DataTable dataTable) => Each(Read<Client>(dataTable), m => admin.SaveClient(m));
         public Task ProcessBrandExcelData(DataTable dataTable) => Each(Read<Brand>(dataTable), m => admin.SaveBrand(m));
         public Task ProcessProductExcelData(DataTable dataTable) => Each(Read<Product>(dataTable), m => admin.SaveProduct(m));
@@ -146,12 +149,12 @@ namespace LanneDor.MELTANIA.BusinessObjects
         /// <summary>A save replaces a company-year's rows, so the rows are saved a company-year at a time.</summary>
         public Task ProcessCompanyExposureExcelData(DataTable dataTable)
         {
-            return Each(Read<CompanyExposure>(dataTable).GroupBy(m => (m.CompanyGuid.Value, m.Year)).ToList(), g => admin.SaveCompanyExposure(g.Key.Item1, g.Key.Year, g.ToList()));
+            return Each(Read<CompanyExposure>(dataTable, required: "CompanyName").GroupBy(m => (m.CompanyGuid.Value, m.Year)).ToList(), g => admin.SaveCompanyExposure(g.Key.Item1, g.Key.Year, g.ToList()));
         }
 
         public Task ProcessCompanyTurnoverExcelData(DataTable dataTable)
         {
-            return Each(Read<CompanyTurnover>(dataTable).GroupBy(m => (m.CompanyGuid.Value, m.Year)).ToList(), g => admin.SaveCompanyTurnover(g.Key.Item1, g.Key.Year, g.ToList()));
+            return Each(Read<CompanyTurnover>(dataTable, required: "CompanyName").GroupBy(m => (m.CompanyGuid.Value, m.Year)).ToList(), g => admin.SaveCompanyTurnover(g.Key.Item1, g.Key.Year, g.ToList()));
         }
 
         private async Task SaveForwards(List<Forward> forwards, ForwardType forwardType)

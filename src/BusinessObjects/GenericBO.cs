@@ -53,13 +53,14 @@ namespace LanneDor.MELTANIA.BusinessObjects
         }
 
         /// <summary>
-        /// The company's currencies that carry outstanding exposure of the trade type (its orders' outstanding), each with
+        /// The company's currencies that carry outstanding exposure of the trade type (its orders not invoiced and invoices not paid), each with
         /// what is hedged against it (its forwards' outstanding); isAll adds the company's other currencies.
         /// </summary>
         public List<HedgeCurrency> GetHedgeCurrencies(Guid companyGuid, TradeType tradeType, bool isAll)
         {
             var type = (ContractType)(int)tradeType;
-            var exposure = db.Calc(db.Orders.Where(o => o.CompanyGuid == companyGuid && o.ContractType == type).ToList())
+            var exposure = db.Calc(db.Orders.Where(o => o.CompanyGuid == companyGuid && o.ContractType == type).ToList()).Select(o => (o.CurrencyId, o.OutstandingValue))
+                .Concat(db.Calc(db.Invoices.Where(i => i.CompanyGuid == companyGuid && i.ContractType == type).ToList()).Select(i => (i.CurrencyId, i.OutstandingValue)))
                 .GroupBy(o => o.CurrencyId).ToDictionary(g => g.Key, g => g.Sum(o => Math.Max(o.OutstandingValue ?? 0, 0)));
             var hedged = db.Calc(db.Forwards.Where(f => f.CompanyGuid == companyGuid && f.ContractType == type).ToList())
                 .GroupBy(f => f.CurrencyId).ToDictionary(g => g.Key, g => g.Sum(f => Math.Max(f.OutstandingAmount ?? 0, 0)));

@@ -9,9 +9,9 @@ namespace LanneDor.MELTANIA.BusinessObjects
 {
     /// <summary>
     /// The derived amounts of the transaction records, summed from their linked rows: what an order has shipped,
-    /// invoiced, hedged and received; what an invoice has received and hedged; what a forward has allocated,
-    /// utilised and cancelled; what a borrowing has repaid and transferred; what an advance or EEFC payment has
-    /// used up; and what remains outstanding of each.
+    /// invoiced, hedged and received (not counting payments linked to an advance, whose money the advance brought);
+    /// what an invoice has received and hedged; what a forward has allocated, utilised and cancelled; what a borrowing
+    /// has repaid and transferred; what an advance or EEFC payment has used up; and what remains outstanding of each.
     /// </summary>
     public static class TransactionCalc
     {
@@ -32,7 +32,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
             var shipped = SumBy(db.Shipments.Where(s => ids.Contains(s.OrderGuid)).ToList(), s => s.OrderGuid, s => s.ShipmentValue);
             var invoiced = SumBy(db.Invoices.Where(i => ids.Contains(i.OrderGuid)).ToList(), i => i.OrderGuid, i => i.InvoiceValue);
             var hedged = SumBy(db.ForwardItems.Where(i => ids.Contains(i.OrderGuid)).ToList(), i => i.OrderGuid, i => i.Amount);
-            var received = SumBy(db.RemittancePayments.Where(r => ids.Contains(r.OrderGuid)).ToList(), r => r.OrderGuid, r => r.RemittancePaymentValue);
+            var received = SumBy(db.RemittancePayments.Where(r => ids.Contains(r.OrderGuid) && r.LinkRemittancePaymentGuid == null).ToList(), r => r.OrderGuid, r => r.RemittancePaymentValue);
             foreach (var order in orders)
             {
                 order.ShippedValue = Of(shipped, order.OrderGuid);

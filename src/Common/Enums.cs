@@ -52,6 +52,6 @@ namespace LanneDor.MELTANIA.Common
         Login, LoginFailed, Logout, UserRegistered, AccountActivation, ChangePassword, PasswordReset, AccountLocked, AccountUnlocked,
         UserAccountAdded, UserAccountDeleted, UserAccountModified, UserSendActivationEmail, UserModulesModified,
         RolesModuleAccessModified, RolesNewRoleAdded, UserDataModified, MasterDataAdded, MasterDataModified, MasterDataDeleted,
-        TransactionAdded, TransactionModified, TransactionDeleted, DataImported
+        TransactionAdded, TransactionModified, TransactionDeleted
     }
 }

@@ -64,6 +64,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             var response = await api.Client().GetAsync("/api/account/getcaptcha?key=captcha-test");
             var bytes = await response.Content.ReadAsByteArrayAsync();
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, bytes.Take(4).ToArray());
+            Assert.Equal("IEND", System.Text.Encoding.ASCII.GetString(bytes, bytes.Length - 8, 4));
             Assert.Equal(6, (await api.Captcha("captcha-test")).Length);
         }
 

@@ -117,6 +117,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             var second = await Get(token, query + "&Start=1");
             Assert.True((DateTime)first["Data"][0]["LogDate"] > (DateTime)second["Data"][0]["LogDate"]);
             Assert.Equal(0, (int)(await Get(token, $"getlogs?ToDate={DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}"))["RecordsTotal"]);
+            Assert.DoesNotContain("Data Imported", (await Get(token, "getlogtypes")).ToString());
         }
     }
 }

@@ -90,6 +90,12 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Contains("Row 3: CompanyName 'Nowhere' does not exist.", await response.Content.ReadAsStringAsync());
             Assert.Empty((await api.Get(admin, "/api/admin/getclients"))["Data"]);
+
+            var addresses = await Fill(admin, "CompanyAddress/Nil", new[] { "CompanyName", "Gamma", "AddressType", "Branch" }, new[] { "AddressType", "Branch" });
+            Assert.Contains("Row 3: CompanyName '' does not exist.", await (await Upload(admin, "CompanyAddress/Nil/Nil", addresses)).Content.ReadAsStringAsync());
+            await api.Post(admin, "/api/transaction/saveforward", new { ForwardType = 1, DealNo = "FWD-2" });
+            var option = await Fill(admin, "ForwardOptionUpdate/Option", new[] { "DealNo", "FWD-2" });
+            Assert.Contains("Row 2: DealNo 'FWD-2' does not exist.", await (await Upload(admin, "ForwardOptionUpdate/Option/Nil", option)).Content.ReadAsStringAsync());
         }
     }
 }

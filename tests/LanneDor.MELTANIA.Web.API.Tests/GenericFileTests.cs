@@ -74,6 +74,9 @@ namespace LanneDor.MELTANIA.Web.API.Tests
         public async Task DownloadWithoutTokenIsBadRequest()
         {
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Client().PostAsync($"/download?fileid={Guid.NewGuid()}", null)).StatusCode);
+            // What /download reads back from the API for a bad token.
+            var denied = await api.Client("bad").GetAsync($"/api/file/getfilebyid/{Guid.NewGuid()}");
+            Assert.Equal(401, (int)JObject.Parse(await denied.Content.ReadAsStringAsync())["code"]);
         }
     }
 }

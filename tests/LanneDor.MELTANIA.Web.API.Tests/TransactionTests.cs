@@ -70,6 +70,9 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             await Setup();
             var order = await Order(1000, "EXP-7", new object[] { new { ShipmentNo = "S1", ShipmentValue = 400 } });
             await Order(50);
+            // Another tenant's save stays in that tenant, whatever MasterCompanyGuid it posts.
+            await api.Post((await api.NewTenantUser()).Token, "/api/transaction/saveorder", new { MasterCompanyGuid = tenant, CompanyGuid = company, OrderNo = "B" });
+            Assert.Equal(2, (await Post("getorders", new { }))["Data"].Count());
             Assert.Equal(new[] { "S1" }, Of((await Get($"getorderbyid/{order}"))["Shipments"], "ShipmentNo"));
             Assert.Equal(400m, (decimal)(await Get($"getordercalc/{order}"))["ShippedValue"]);
             Assert.Equal(new[] { "EXP-7" }, Of((await Post("getorders", new { CompanyGuid = company, ContractType = 1, Search = "p-7", FromDate = "2026-01-10", ToDate = "2026-01-10" }))["Data"], "OrderNo"));
@@ -104,6 +107,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             Assert.Equal((500m, 200m), ((decimal)calc["AllocatedAmount"], (decimal)calc["OutstandingAmount"]));
             Assert.Single((await Post("getforwards/1", new { CompanyGuid = company }))["Data"]);
 
+            await Save("invoice", new { OrderGuid = order, InvoiceValue = 400 });
             var (standard, _, _) = await api.NewTenantUser(UserRole.Standard, tenant: tenant);
             var hedge = (await api.Get(standard, $"/api/generic/Gethedgecurrencies/{company}/1")).Single();
             Assert.Equal(("USD", 1000m, 200m), ((string)hedge["CurrencyCode"], (decimal)hedge["Exposure"], (decimal)hedge["Hedged"]));
@@ -142,6 +146,7 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             var split = (await Get($"getremittancepayments/{invoice}/16"))["Data"];
             Assert.Equal(order.ToString(), (string)split.Single(p => (decimal)p["RemittancePaymentValue"] == 250)["OrderGuid"]);
             Assert.Equal(600m, (decimal)(await Get($"getinvoicecalc/{invoice}"))["OutstandingValue"]);
+            Assert.Equal(300m, (decimal)(await Get($"getordercalc/{order}"))["ReceivedValue"]);
             Assert.Equal(50m, (decimal)(await Get($"getadvanceremittancepayments/{order}/{Guid.Empty}")).Single()["OutstandingValue"]);
             Assert.Equal(350m, (decimal)(await Post("geteefcoutstandings", new { CompanyGuid = company }))["Data"].Single()["OutstandingValue"]);
             Assert.True((bool)await Delete($"deleteremittancepayment/{eefc}"));

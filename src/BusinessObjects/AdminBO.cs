@@ -30,7 +30,6 @@ namespace LanneDor.MELTANIA.BusinessObjects
         /// <summary>Inserts or updates a row of the tenant and logs which it was.</summary>
         private T Save<T>(T model, LogTypes added = LogTypes.MasterDataAdded, LogTypes modified = LogTypes.MasterDataModified) where T : Entity
         {
-            model.MasterCompanyGuid = db.TenantGuid ?? model.MasterCompanyGuid;
             var saved = db.Save(model);
             var isNew = ReferenceEquals(saved, model);
             db.WriteLog(isNew ? added : modified, $"{typeof(T).Name} {(isNew ? "added" : "modified")}");
@@ -50,11 +49,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         private bool Replace<T>(IQueryable<T> stored, IEnumerable<T> rows) where T : Entity
         {
             db.RemoveRange(stored);
-            foreach (var row in rows)
-            {
-                row.MasterCompanyGuid = db.TenantGuid ?? row.MasterCompanyGuid;
-                db.Add(row);
-            }
+            db.AddRange(rows);
             db.SaveChanges();
             db.WriteLog(LogTypes.MasterDataModified, $"{typeof(T).Name} replaced");
             return true;

@@ -88,7 +88,7 @@ namespace LanneDor.MELTANIA.DataAccessObjects
 
         public override int SaveChanges()
         {
-            foreach (var entry in ChangeTracker.Entries<Entity>().Where(e => e.State == EntityState.Added && (TenantGuid != null || e.Entity.MasterCompanyGuid == null)))
+            foreach (var entry in ChangeTracker.Entries<Entity>().Where(e => e.State == EntityState.Added && TenantGuid != null))
             {
                 entry.Entity.MasterCompanyGuid = TenantGuid;
             }

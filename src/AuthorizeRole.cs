@@ -18,7 +18,7 @@ namespace LanneDor.MELTANIA.Web.API
         {
             roleList = new List<UserRole>();
 
-            if (roles != null)
+            if (roles != null && roles.Length > 0)
             {
                 roleList.AddRange(roles);
             }

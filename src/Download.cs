@@ -27,7 +27,7 @@ namespace LanneDor.MELTANIA.Web.API
 
         public async Task Invoke(HttpContext httpContext, AppSetting appSetting)
         {
-            if (!string.IsNullOrEmpty(httpContext.Request.Query["fileid"])
+            if (Guid.TryParse((string)httpContext.Request.Query["fileid"], out var fileid)
                 && httpContext.Request.HasFormContentType
                 && !string.IsNullOrEmpty(httpContext.Request.Form["token"]))
             {
@@ -36,7 +36,6 @@ namespace LanneDor.MELTANIA.Web.API
                     httpClient.DefaultRequestHeaders.Accept.Clear();
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", httpContext.Request.Form["token"]);
-                    var fileid = new Guid((string)httpContext.Request.Query["fileid"]);
                     var requestUrl = string.Format("{0}/api/file/getfilebyid/{1}", appSetting.APIUrl, fileid);
 
                     using (var response = await httpClient.GetAsync(requestUrl))
@@ -90,12 +89,23 @@ namespace LanneDor.MELTANIA.Web.API
                                         await WriteOutputStream(httpContext, fileInfo.FilePath, key, IV);
                                     }
                                 }
+                                else
+                                {
+                                    httpContext.Response.StatusCode = 404;
+                                    await httpContext.Response.WriteAsync("File not found");
+                                }
+                            }
+                            else
+                            {
+                                httpContext.Response.StatusCode = 404;
+                                await httpContext.Response.WriteAsync("File not found");
                             }
                         }
                         else
                         {
                             var responseString = await response.Content.ReadAsStringAsync();
-                            var error = JsonConvert.DeserializeObject<Error>(responseString);
+                            var error = (response.Content.Headers.ContentType?.MediaType == "application/json" ? JsonConvert.DeserializeObject<Error>(responseString) : null)
+                                ?? new Error { code = (int)response.StatusCode, message = response.ReasonPhrase };
                             httpContext.Response.StatusCode = error.code;
                             await httpContext.Response.WriteAsync(error.message);
                         }

@@ -25,7 +25,7 @@ namespace LanneDor.MELTANIA.Web.API
         public void OnException(ExceptionContext context)
         {
             var errorResult = new Error();
-            errorResult.message = context.Exception.Message;
+            errorResult.message = context.Exception is ExceptionEx || env.IsDevelopment() ? context.Exception.Message : "An unexpected error occurred.";
             errorResult.code = (int)HttpStatusCode.BadRequest;
 
             if (context.Exception is ExceptionEx)
@@ -40,6 +40,7 @@ namespace LanneDor.MELTANIA.Web.API
             else
             {
                 logger.LogError(context.Exception, context.Exception.Message);
+                errorResult.code = (int)HttpStatusCode.InternalServerError;
             }
 
             if (env.IsDevelopment())

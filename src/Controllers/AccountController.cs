@@ -106,7 +106,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         {
             if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
-                throw new Exception("Invalid Captcha");
+                throw new ExceptionEx("Invalid Captcha");
             }
 
             var result = iAccount.RegisterUser(model);
@@ -148,7 +148,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         {
             if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
-                throw new Exception("Invalid Captcha");
+                throw new ExceptionEx("Invalid Captcha");
             }
 
             var cacheHelper = new CacheHelper(iCache);
@@ -186,7 +186,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             }
 
             // Reached on an unknown or expired guid as well as on a failed password update.
-            throw new Exception("Bad Request");
+            throw new ExceptionEx("Bad Request");
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         {
             if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
-                throw new Exception("Invalid Captcha");
+                throw new ExceptionEx("Invalid Captcha");
             }
 
             iAccount.ResetPassword(model.UserName);
@@ -228,7 +228,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
                 return Ok(newAuthGuid);
             }
 
-            throw new Exception("Bad Request");
+            throw new ExceptionEx("Bad Request");
         }
 
         [AuthorizeRole(UserRole.Vendor, UserRole.Admin)]

@@ -204,7 +204,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             }
             // A missing template throws instead of returning 404, so the outcome depends on the
             // global exception handling.
-            throw new Exception("File not found.");
+            throw new ExceptionEx("File not found.");
         }
 
         /// <summary>

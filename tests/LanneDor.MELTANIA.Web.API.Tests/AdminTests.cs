@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Newtonsoft.Json.Linq;
@@ -69,6 +71,14 @@ namespace LanneDor.MELTANIA.Web.API.Tests
         public async Task Clients()
         {
             await Round("client", "getclients", "ClientGuid", new { ClientName = "C" });
+
+            // Another tenant's key fails in the database: a server error, its message kept to the log.
+            var (token, _, _) = await api.NewTenantUser();
+            var id = (Guid)(await Post(token, "saveclient", new { ClientName = "C" }))["ClientGuid"];
+            var (other, _, _) = await api.NewTenantUser();
+            var response = await api.ProductionClient(other).PostAsJsonAsync("/api/admin/saveclient", new { ClientGuid = id, ClientName = "D" });
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("An unexpected error occurred.", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"]);
         }
 
         [Fact]

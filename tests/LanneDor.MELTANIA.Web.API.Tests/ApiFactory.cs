@@ -41,6 +41,23 @@ namespace LanneDor.MELTANIA.Web.API.Tests
             }));
         }
 
+        private WebApplicationFactory<Program> production;
+
+        /// <summary>The same program in Production on a port of its own, its APIUrl at itself, as /download calls it.</summary>
+        public HttpClient ProductionClient(string token)
+        {
+            if (production == null)
+            {
+                production = WithWebHostBuilder(builder => builder.UseEnvironment("Production").UseUrls("http://127.0.0.1:0"));
+                production.UseKestrel();
+                production.StartServer();
+            }
+            var client = production.CreateClient();
+            production.Services.GetRequiredService<AppSetting>().APIUrl = client.BaseAddress.ToString().TrimEnd('/');
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return client;
+        }
+
         public HttpClient Client(string token = null)
         {
             var client = CreateClient();

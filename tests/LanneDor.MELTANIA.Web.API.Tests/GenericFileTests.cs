@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -74,9 +76,21 @@ namespace LanneDor.MELTANIA.Web.API.Tests
         public async Task DownloadWithoutTokenIsBadRequest()
         {
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Client().PostAsync($"/download?fileid={Guid.NewGuid()}", null)).StatusCode);
-            // What /download reads back from the API for a bad token.
-            var denied = await api.Client("bad").GetAsync($"/api/file/getfilebyid/{Guid.NewGuid()}");
-            Assert.Equal(401, (int)JObject.Parse(await denied.Content.ReadAsStringAsync())["code"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Client().PostAsync("/download?fileid=abc", Token("x"))).StatusCode);
+
+            var (token, tenant, _) = await api.NewTenantUser();
+            var file = await api.Post(token, "/api/file/uploadfilechunk", new FileChunkData { RefGuid = tenant, RefType = DTable.Company, FileName = "a.txt", FileSize = 5, Data = "hello"u8.ToArray() });
+            var client = api.ProductionClient(token);
+            Task<HttpResponseMessage> Download(object id, string with) => client.PostAsync($"/download?fileid={id}", Token(with));
+            Assert.Equal("Unauthorized Access", await (await Download(file["FileGuid"], "bad")).Content.ReadAsStringAsync());
+            Assert.Equal("hello", await (await Download(file["FileGuid"], token)).Content.ReadAsStringAsync());
+            Directory.Delete((string)(await api.Get(token, $"/api/file/getfilebyid/{file["FileGuid"]}"))["FilePath"], true);
+            foreach (var id in new object[] { file["FileGuid"], Guid.NewGuid() })
+            {
+                Assert.Equal(HttpStatusCode.NotFound, (await Download(id, token)).StatusCode);
+            }
         }
+
+        private static FormUrlEncodedContent Token(string token) => new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = token });
     }
 }

@@ -92,7 +92,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpGet]
         public ActionResult GetCaptcha(string key)
         {
-            byte[] bytes = Capctha.Get(iCache, key);
+            byte[] bytes = Captcha.Get(iCache, key);
             return File(bytes, "image/png");
         }
 
@@ -104,14 +104,14 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpPost]
         public ActionResult RegisterUser(User model)
         {
-            if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
+            if (!Captcha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
                 throw new ExceptionEx("Invalid Captcha");
             }
 
             var result = iAccount.RegisterUser(model);
 
-            Capctha.Clear(iCache, model.CaptchaKey);
+            Captcha.Clear(iCache, model.CaptchaKey);
 
             // A failed registration still answers 200, with false as the body.
             return (result) ? Ok(new ObjectResult(@"<p>Thank you for registering! A confirmation email has been sent to your email address. <br/><br/>Please click on the link in that email to activate your account.</p>")) : Ok(result);
@@ -146,7 +146,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpPost]
         public ActionResult CreatePassword(Guid id, User model)
         {
-            if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
+            if (!Captcha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
                 throw new ExceptionEx("Invalid Captcha");
             }
@@ -159,7 +159,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             {
                 // Captcha and cache entry are removed before the password update, so the guid
                 // works only once, even when the update then fails.
-                Capctha.Clear(iCache, model.CaptchaKey);
+                Captcha.Clear(iCache, model.CaptchaKey);
                 cacheHelper.Remove(id.ToString());
 
                 // Only the forced-change and reset flows unlock the account; registration
@@ -197,14 +197,14 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpPost]
         public ActionResult ResetPassword(User model)
         {
-            if (!Capctha.IsValid(iCache, model.CaptchaKey, model.Captcha))
+            if (!Captcha.IsValid(iCache, model.CaptchaKey, model.Captcha))
             {
                 throw new ExceptionEx("Invalid Captcha");
             }
 
             iAccount.ResetPassword(model.UserName);
 
-            Capctha.Clear(iCache, model.CaptchaKey);
+            Captcha.Clear(iCache, model.CaptchaKey);
 
             // The reply is the same whether or not the user name matched, so it cannot be used to
             // probe for accounts.

@@ -6,7 +6,7 @@ using LanneDor.MELTANIA.Common;
 
 namespace LanneDor.MELTANIA.Web.API
 {
-    public static class Capctha
+    public static class Captcha
     {
         public static byte[] Get(this IDistributedCache cache, string key)
         {

@@ -197,7 +197,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
             return request.Exposures;
         }
 
-        public async Task<EDCPremiumCalc> CalcEDCPremuim(string currencyName, ContractType contractType, DateTime date)
+        public async Task<EDCPremiumCalc> CalcEDCPremium(string currencyName, ContractType contractType, DateTime date)
         {
             // Premium = forward points from spot to the date = forward rate − spot rate.
             var curve = await Live(currencyName).ConfigureAwait(false);

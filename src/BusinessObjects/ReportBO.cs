@@ -354,7 +354,7 @@ namespace LanneDor.MELTANIA.BusinessObjects
         }
 
         /// <summary>Borrowings outstanding in INR (at their own exchange rate, else live spot) against each bank's borrowing limit.</summary>
-        public async Task<List<ChartData>> GetBorowingOutstandingLimitByBank(ReportRequest r)
+        public async Task<List<ChartData>> GetBorrowingOutstandingLimitByBank(ReportRequest r)
         {
             await LoadRates();
             var names = BankNames();

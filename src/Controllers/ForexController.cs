@@ -157,9 +157,9 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [AuthorizeModule(Module.ANALYTICS)]
         [Route("api/forex/calcedcpremuim/{currencyName}/{contractType}/{date}")]
         [HttpGet]
-        public async Task<ActionResult<EDCPremiumCalc?>> CalcEDCPremuim(string currencyName, ContractType contractType, DateTime date)
+        public async Task<ActionResult<EDCPremiumCalc?>> CalcEDCPremium(string currencyName, ContractType contractType, DateTime date)
         {
-            var ret = await iForex.CalcEDCPremuim(currencyName, contractType, date).ConfigureAwait(false);
+            var ret = await iForex.CalcEDCPremium(currencyName, contractType, date).ConfigureAwait(false);
             return Ok(ret);
         }
         [AuthorizeModule(Module.ANALYTICS)]

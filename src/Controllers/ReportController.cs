@@ -356,9 +356,9 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
 
         [Route("api/report/getborowingoutstandinglimitbybank")]
         [HttpPost]
-        public async Task<ActionResult<List<ChartData>>> GetBorowingOutstandingLimitByBank(ReportRequest request)
+        public async Task<ActionResult<List<ChartData>>> GetBorrowingOutstandingLimitByBank(ReportRequest request)
         {
-            var data = await iReport.GetBorowingOutstandingLimitByBank(request);
+            var data = await iReport.GetBorrowingOutstandingLimitByBank(request);
             return Ok(data);
         }
 

@@ -292,7 +292,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         /// <returns>Users of all master companies.</returns>
         [Route("api/superadmin/getauthusers")]
         [HttpGet]
-        public async Task<ActionResult> GetAduthUsers([FromQuery]DataTableRequest request)
+        public async Task<ActionResult> GetAuthUsers([FromQuery]DataTableRequest request)
         {
             DataTableResponse<User> response = new DataTableResponse<User>();
             // Users of all master companies are returned together, so the filtered and total

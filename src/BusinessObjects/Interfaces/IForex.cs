@@ -20,7 +20,7 @@ namespace LanneDor.MELTANIA.BusinessObjects.Interfaces
         Task<List<PerformanceRealisationCalc>> CalcPerformanceRealisation(System.Data.DataTable dataTable);
         Task<FutureMTMCalcResponse> CalcFutureMTM(FutureMTMCalc request);
         Task<List<AdditionalHedgeCalc>> CalcAdditionalHedgeCalc(AdditionalHedgeCalcRequest request);
-        Task<EDCPremiumCalc> CalcEDCPremuim(string currencyName, ContractType contractType, DateTime date);
+        Task<EDCPremiumCalc> CalcEDCPremium(string currencyName, ContractType contractType, DateTime date);
         Task<PivotTableCalc> CalcPivotTable(string currencyName);
         Task<StrategyCalcResponse> CalcStrategy(StrategyCalcRequest request);
     }

@@ -45,7 +45,7 @@ namespace LanneDor.MELTANIA.BusinessObjects.Interfaces
         Task<HedgeCurrencyGroupDataList> GetForwardOptionUtilisedByBank(ReportRequest request);
         Task<HedgeCurrencyGroupDataList> GetForwardOptionCancelledByBank(ReportRequest request);
         Task<List<ChartData>> GetForwardMTMLimitByBank(ReportRequest request);
-        Task<List<ChartData>> GetBorowingOutstandingLimitByBank(ReportRequest request);
+        Task<List<ChartData>> GetBorrowingOutstandingLimitByBank(ReportRequest request);
         Task<List<ChartData>> GetForwardsUtilisedCancelledByCurrency(ReportRequest request);
         Task<CurrencyGroupDataList> GetCashflowData(ReportRequest request);
         Task<List<RiskManagementData>> GetRiskManagementData(ReportRequest request);

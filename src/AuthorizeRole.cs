@@ -40,9 +40,9 @@ namespace LanneDor.MELTANIA.Web.API
             {
                 var userRole = Enum.Parse<UserRole>(context.HttpContext.User.Claims.Where(f => f.Type == "userrole").FirstOrDefault().Value, true);
 
-                foreach (var userModule in roleList)
+                foreach (var role in roleList)
                 {
-                    if (userRole == UserRole.administrator || userRole == userModule)
+                    if (userRole == UserRole.administrator || userRole == role)
                     {
                         return;
                     }

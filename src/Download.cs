@@ -74,13 +74,13 @@ namespace LanneDor.MELTANIA.Web.API
                                     if (isDirectory)
                                     {
                                         var folder = new DirectoryInfo(fileInfo.FilePath);
-                                        var stFiles = folder.GetFiles().OrderBy(p => p.CreationTime).ToArray();
+                                        var chunkFiles = folder.GetFiles().OrderBy(p => p.CreationTime).ToArray();
 
-                                        if (stFiles != null && stFiles.Length > 0)
+                                        if (chunkFiles != null && chunkFiles.Length > 0)
                                         {
-                                            foreach (var filePath in stFiles)
+                                            foreach (var chunkFile in chunkFiles)
                                             {
-                                                await WriteOutputStream(httpContext, filePath.FullName, key, IV);
+                                                await WriteOutputStream(httpContext, chunkFile.FullName, key, IV);
                                             }
                                         }
                                     }

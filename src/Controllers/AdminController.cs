@@ -97,8 +97,8 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpGet, Route("api/admin/getaddressbyid/{addressGuid}")]
         public ActionResult<Address> GetAddressById(Guid addressGuid)
         {
-            var addresses = this.iAdmin.GetAddressById(addressGuid);
-            return Ok(addresses);
+            var address = this.iAdmin.GetAddressById(addressGuid);
+            return Ok(address);
         }
 
         [HttpPost, Route("api/admin/savecompanyaddress/{companyGuid}")]
@@ -237,8 +237,8 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpGet, Route("api/admin/getmarketinguserbyid/{marketingUserGuid}")]
         public ActionResult<MarketingUser> GetMarketingUserById(Guid marketingUserGuid)
         {
-            var division = this.iAdmin.GetMarketingUserById(marketingUserGuid);
-            return Ok(division);
+            var marketingUser = this.iAdmin.GetMarketingUserById(marketingUserGuid);
+            return Ok(marketingUser);
         }
 
         [HttpPost, Route("api/admin/savemarketinguser/{divisionGuid}")]
@@ -277,8 +277,8 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpGet, Route("api/admin/getuserbyid/{userGuid}")]
         public ActionResult<User> GetUserById(Guid userGuid)
         {
-            var company = this.iAdmin.GetUserById(userGuid);
-            return Ok(company);
+            var user = this.iAdmin.GetUserById(userGuid);
+            return Ok(user);
         }
 
         [HttpPost, Route("api/admin/saveuser")]
@@ -468,15 +468,11 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             return Ok(response);
         }
 
-        /// <summary>
-        /// The route parameter is named productGuid although the value is passed on as the bank's
-        /// Guid.
-        /// </summary>
-        [HttpGet, Route("api/admin/getbankbyid/{productGuid}")]
-        public ActionResult<Bank> GetBankById(Guid productGuid)
+        [HttpGet, Route("api/admin/getbankbyid/{bankGuid}")]
+        public ActionResult<Bank> GetBankById(Guid bankGuid)
         {
-            var product = this.iAdmin.GetBankById(productGuid);
-            return Ok(product);
+            var bank = this.iAdmin.GetBankById(bankGuid);
+            return Ok(bank);
         }
 
         [HttpPost, Route("api/admin/savebank")]

@@ -36,8 +36,8 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             // that is later refused still pays the cost of parsing.
             using (Stream fs = file.OpenReadStream())
             {
-                NPOIXSSFImport nPOIXSSFImport = new NPOIXSSFImport(fs);
-                System.Data.DataTable dataTable = nPOIXSSFImport.WorkbookToDataTable();
+                NPOIXSSFImport import = new NPOIXSSFImport(fs);
+                System.Data.DataTable dataTable = import.WorkbookToDataTable();
                 // Order, shipment, invoice, forward and borrowing imports need the Orders module,
                 // and admins always pass. Master-data imports further down need an admin.
                 if (refType == DTable.Orders && HasModuleAccess(Module.Orders))
@@ -222,12 +222,12 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
             {
                 // FirstOrDefault followed by .Value throws if the claim is absent, so every
                 // non-admin token must carry "usermodules", even if it is empty.
-                var role = HttpContext.User.Claims.FirstOrDefault(f => f.Type == "usermodules").Value;
-                if (!string.IsNullOrEmpty(role))
+                var userModules = HttpContext.User.Claims.FirstOrDefault(f => f.Type == "usermodules").Value;
+                if (!string.IsNullOrEmpty(userModules))
                 {
                     // Enum.Parse throws on a name that is not a Module, so one bad entry in the
                     // claim fails the whole request. Spaces after commas are not trimmed.
-                    var modules = role.Split(',').Select(s => (Module)Enum.Parse(typeof(Module), s, true)).ToList();
+                    var modules = userModules.Split(',').Select(s => (Module)Enum.Parse(typeof(Module), s, true)).ToList();
                     foreach (var item in modules)
                     {
                         if (item == module)

@@ -241,11 +241,10 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         /// <returns >A value indicating if the operation is successfull.</returns>
         [Route("api/superadmin/deleteregistration/{userGuid}/{registrationGuid}")]
         [HttpDelete]
-        public ActionResult DeleteUser(Guid userGuid, Guid registrationGuid)
+        public ActionResult DeleteRegistration(Guid userGuid, Guid registrationGuid)
         {
             // Both guids come from the route, so deleting a registration needs the user guid and
-            // the registration guid together. The action name DeleteUser differs from the route
-            // segment deleteregistration.
+            // the registration guid together.
             var result = this.iSuperAdmin.DeleteRegistration(userGuid, registrationGuid);
             return Ok(result);
         }

@@ -604,9 +604,9 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [ApiExplorerSettings(IgnoreApi = true)]
         [Route("api/transaction/deleteutilisation/{utilisationGuid}")]
         [HttpDelete]
-        public ActionResult<bool> DeleteUtilisation([FromRoute(Name = "utilisationGuid")] Guid cancellationGuid)
+        public ActionResult<bool> DeleteUtilisation(Guid utilisationGuid)
         {
-            var result = iTransaction.DeleteUtilisation(cancellationGuid);
+            var result = iTransaction.DeleteUtilisation(utilisationGuid);
             return Ok(result);
         }
 
@@ -631,8 +631,8 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         [HttpGet]
         public ActionResult<Cancellation> GetCancellationById(Guid cancellationGuid)
         {
-            var remittancePayment = iTransaction.GetCancellationById(cancellationGuid);
-            return Ok(remittancePayment);
+            var cancellation = iTransaction.GetCancellationById(cancellationGuid);
+            return Ok(cancellation);
         }
 
         [AuthorizeModule(Module.Transactions)]

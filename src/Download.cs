@@ -91,13 +91,13 @@ namespace LanneDor.MELTANIA.Web.API
                                 }
                                 else
                                 {
-                                    httpContext.Response.StatusCode = 404;
+                                    httpContext.Response.StatusCode = StatusCodes.Status404NotFound;
                                     await httpContext.Response.WriteAsync("File not found");
                                 }
                             }
                             else
                             {
-                                httpContext.Response.StatusCode = 404;
+                                httpContext.Response.StatusCode = StatusCodes.Status404NotFound;
                                 await httpContext.Response.WriteAsync("File not found");
                             }
                         }
@@ -114,7 +114,7 @@ namespace LanneDor.MELTANIA.Web.API
             }
             else
             {
-                httpContext.Response.StatusCode = 400;
+                httpContext.Response.StatusCode = StatusCodes.Status400BadRequest;
                 await httpContext.Response.WriteAsync("Bad Request");
             }
         }

@@ -31,7 +31,7 @@ namespace LanneDor.MELTANIA.Web.API
             if (context.Exception is ExceptionEx)
             {
                 logger.LogInformation(context.Exception.Message);
-                var exceptionEx = ((ExceptionEx)context.Exception);
+                var exceptionEx = (ExceptionEx)context.Exception;
 
                 if (exceptionEx.StatusCode == 0) { exceptionEx.StatusCode = HttpStatusCode.BadRequest; }
 

@@ -40,7 +40,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         /// <summary>
         /// Gets all the modules.
         /// </summary>
-        /// <returns="Returns all the modules."></returns>
+        /// <returns>Returns all the modules.</returns>
         [Route("api/superadmin/getmodules")]
         [HttpGet]
         public ActionResult GetModules()
@@ -53,7 +53,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         /// Gets all the master companies.
         /// </summary>
         /// <param name="request">Datatble request.</param>
-        /// <returns="Returns all the master companies."></returns>
+        /// <returns>Returns all the master companies.</returns>
         [Route("api/superadmin/getmastercompanies")]
         [HttpGet]
         public ActionResult GetMasterCompanies([FromQuery]DataTableRequest request)
@@ -187,7 +187,7 @@ namespace LanneDor.MELTANIA.Web.API.Controllers
         /// Gets all the registrations.
         /// </summary>
         /// <param name="request">Datatble request.</param>
-        /// <returns="Returns all the registrations."></returns>
+        /// <returns>Returns all the registrations.</returns>
         [Route("api/superadmin/getregistrations")]
         [HttpGet]
         public ActionResult GetRegistrations([FromQuery]DataTableRequest request)
